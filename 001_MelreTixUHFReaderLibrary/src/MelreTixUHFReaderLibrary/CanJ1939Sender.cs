@@ -1,0 +1,55 @@
+namespace ZentaVan.Library.Senders.CanJ1939;
+
+public enum SenderCanJ1939Channel: ushort
+{
+    NONE = 0x00,
+    ISABUS1 = 0x21,
+    ISABUS2 = 0x22,
+    ISABUS3 = 0x23,
+    ISABUS4 = 0x24,
+    ISABUS5 = 0x25,
+    ISABUS6 = 0x26,
+    ISABUS7 = 0x27,
+    ISABUS8 = 0x28,
+    DNGBUS1 = 0x31,
+    PCIBUS1 = 0x41,
+    PCIBUS2 = 0x42,
+    PCIBUS3 = 0x43,
+    PCIBUS4 = 0x44,
+    PCIBUS5 = 0x45,
+    PCIBUS6 = 0x46,
+    PCIBUS7 = 0x47,
+    PCIBUS8 = 0x48,
+    USBBUS1 = 0x51,
+    USBBUS2 = 0x52,
+    USBBUS3 = 0x53,
+    USBBUS4 = 0x54,
+    USBBUS5 = 0x55,
+    USBBUS6 = 0x56,
+    USBBUS7 = 0x57,
+    USBBUS8 = 0x58,
+    PCCBUS1 = 0x61,
+    PCCBUS2 = 0x62,
+    LANBUS1 = 0x801,
+    LANBUS2 = 0x802,
+    LANBUS3 = 0x803,
+    LANBUS4 = 0x804,
+}
+
+public enum SenderCanJ1939Baudrate: ushort
+{
+    BAUD_1M = 0x0014,
+    BAUD_800K = 0x0016,
+    BAUD_500K = 0x001c,
+    BAUD_250K = 0x011c,
+    BAUD_125K = 0x031c,
+    BAUD_47K = 0x141c,
+    BAUD_100K = 0x432f,
+    BAUD_50K = 0x472f,
+    BAUD_20K = 0x532f,
+    BAUD_10K = 0x672f,
+    BAUD_5K = 0x7f7f,
+    BAUD_83K = 0x852b,
+    BAUD_33K = 0x8b2f,
+    BAUD_95K = 0xc34e
+}

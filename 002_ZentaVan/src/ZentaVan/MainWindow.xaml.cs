@@ -1,0 +1,130 @@
+using ZentaVan.ViewModel;
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+
+namespace ZentaVan;
+
+public partial class MainWindow : Window
+{
+    private CancellationTokenSource? popupCts;
+    private bool isPopupClosing = false;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        // Register notify message from app
+        App.NotifyMessage += App_NotifyMessage;
+
+        // Create and register shared viewmodel for main window
+        App.AppData.SharedViewModel = new vmMainWindow();
+        DataContext = App.AppData.SharedViewModel;
+
+        // Mostra la versione nel titolo
+        var version = Assembly.GetExecutingAssembly().GetName().Version;
+        Title += $" v{version?.Major}.{version?.Minor}.{version?.Build}";
+
+        // Mostra l'icona definita per il vendor
+        this.Icon = new System.Windows.Media.Imaging.BitmapImage( new Uri( $"pack://application:,,,/{App.AppData.BrandConfig.IcoFilename}" ) );
+    }
+
+
+    // Eventi custom VIEW INTRO
+    private void uc0_Intro_OnConnected( object sender, ConnectedEventArgs e )
+    {
+        if( DataContext is vmMainWindow vm )
+        {
+            // Per sicurezza, resetta la view corrente nel VM
+            vm.ResetCurrentViewModel();
+
+            if( e.ConnectionType == ConnectionType.CANJ1939 )
+            {
+                vm.SelectedView = Views.Main;
+            }
+            else if( e.ConnectionType == ConnectionType.TCP )
+            {
+                vm.SelectedView = Views.Main;
+            }
+        }
+    }
+    private void uc0_Main_Exit( object sender, RoutedEventArgs e )
+    {
+        // Per sicurezza, resetta la view corrente nel VM
+        if( DataContext is vmMainWindow vm )
+        {
+            vm.ResetCurrentViewModel();
+            vm.SelectedView = Views.Intro;
+        }
+    }
+
+
+
+    // Eventi gestione popup messaggi
+
+    private async void App_NotifyMessage( object sender, NotifyMessageEventArgs e )
+    {
+        isPopupClosing = false;
+        popupCts?.Cancel(); // Cancella eventuale task precedente
+        popupCts = new CancellationTokenSource();
+        var token = popupCts.Token;
+
+        SolidColorBrush color = e.Type == MessageType.Info ? Brushes.ForestGreen : Brushes.IndianRed;
+        MessagePopup.Background = color;
+        MessageHeader.Text = e.Type == MessageType.Info ? "Info" : "Error!";
+        MessageBody.Text = e.Message;
+
+        if( MessagePopup.Visibility != Visibility.Visible )
+        {
+            MessagePopup.Visibility = Visibility.Visible;
+
+            var slideAnimation = new System.Windows.Media.Animation.DoubleAnimation
+            {
+                To = 0,
+                Duration = TimeSpan.FromMilliseconds( 300 ),
+                EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+            };
+            ( (System.Windows.Media.TranslateTransform)MessagePopup.RenderTransform ).BeginAnimation( System.Windows.Media.TranslateTransform.YProperty, slideAnimation );
+        }
+
+        try
+        {
+            await Task.Delay( 6000, token );
+            if( !isPopupClosing )
+                await CloseMessagePopupAsync();
+        }
+        catch( TaskCanceledException ) { }
+    }
+
+
+    private async void CloseMessagePopup_Click( object sender, RoutedEventArgs e )
+    {
+        isPopupClosing = true;
+        await CloseMessagePopupAsync();
+    }
+
+    private async Task CloseMessagePopupAsync()
+    {
+        var tcs = new TaskCompletionSource<bool>();
+
+        var slideOut = new System.Windows.Media.Animation.DoubleAnimation
+        {
+            To = -120,
+            Duration = TimeSpan.FromMilliseconds( 300 ),
+            EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
+        };
+
+        slideOut.Completed += ( s, _ ) =>
+        {
+            MessagePopup.Visibility = Visibility.Collapsed;
+            tcs.SetResult( true );
+        };
+
+        ( (System.Windows.Media.TranslateTransform)MessagePopup.RenderTransform ).BeginAnimation( System.Windows.Media.TranslateTransform.YProperty, slideOut );
+
+        await tcs.Task;
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ZentaVan
+{
+    public partial class uc1_Info : UserControl
+    {
+
+        public uc1_Info()
+        {
+            this.InitializeComponent();
+        }
+
+    }
+}
