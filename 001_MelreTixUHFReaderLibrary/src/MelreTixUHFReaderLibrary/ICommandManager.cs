@@ -10,7 +10,7 @@ internal interface ICommandManager
     bool Disconnect();
     bool IsConnected { get; }
     event EventHandler<DisconnectedEventArgs> Disconnected;
-    CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions? options = null);
+    CommandResponse ExecuteCommand(byte commandCode, byte[]? commandParams = null, CommandExecutionOptions? options = null);
 
     #endregion
 }

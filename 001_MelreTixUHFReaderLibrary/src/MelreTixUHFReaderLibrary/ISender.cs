@@ -2,7 +2,7 @@ namespace ZentaVan.Library.Senders;
 
 public enum SenderMessageType
 {
-    Standard, Generic, Forced
+    Standard, Generic, Forced, ValidCanTusTp
 }
 
 public enum SenderType

@@ -12,7 +12,7 @@ namespace ZentaVan.Library.VendorProtocols
         protected readonly ISender Sender;
         protected readonly ISenderConfig SenderConfig;
 
-        public abstract CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions? options = null);
+        public abstract CommandResponse ExecuteCommand(byte commandCode, byte[]? commandParams = null, CommandExecutionOptions? options = null);
         protected abstract byte[] BuildCommandPacket(byte commandCode, byte[] payloadData);
         protected abstract CommandResponse GetCommandResponse(byte[] responseData);
 

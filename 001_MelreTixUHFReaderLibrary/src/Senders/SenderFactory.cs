@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ZentaVan.Library.Senders.RS232;
 using ZentaVan.Library.Senders.TCP;
-using LanleLio.L3_Senders;
 
 namespace ZentaVan.Library.Senders
 {
@@ -17,7 +16,7 @@ namespace ZentaVan.Library.Senders
                    (config as SenderConfigRs232).DataBits,
                    (config as SenderConfigRs232).StopBits,
                    (config as SenderConfigRs232).Parity),
-               SenderType.CanJ1939 => new SenderCanJ1939_bis((config as SenderConfigCanJ1939).MasterAddress, (config as SenderConfigCanJ1939).DeviceAddress, (config as SenderConfigCanJ1939).BaudRate, (config as SenderConfigCanJ1939).Channel, logger, 7),
+               SenderType.CanJ1939 => new SenderCanJ1939((config as SenderConfigCanJ1939).MasterAddress, (config as SenderConfigCanJ1939).DeviceAddress, (config as SenderConfigCanJ1939).BaudRate, (config as SenderConfigCanJ1939).Channel, 7) { SpontaneousListenerEnabled = true },
                _ => throw new NotSupportedException($"Sender type {config.SenderType} not supported.")
            };
     }

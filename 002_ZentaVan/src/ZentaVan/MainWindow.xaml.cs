@@ -1,4 +1,3 @@
-using ZentaVan.ViewModel;
 using System;
 using System.Reflection;
 using System.Threading;

@@ -25,6 +25,7 @@ namespace ZentaVan.Library.Senders
         public byte DefaultPriority { get; private set; }
         private Thread? _receiveThread;
         private bool _listening;
+        private volatile bool _exchangeInProgress;
         public const byte CM_CTRL_RTS = 0x10, CM_CTRL_CTS = 0x11, CM_CTRL_ACK = 0x13, CM_CTRL_BAM = 0x20, CM_CTRL_ABORT = 0xFF;
         public const byte PDU_TYPE_CM = 0xEC, PDU_TYPE_TP = 0xEB,
         PDU_TYPE_CUSTOM_1 = 0xEF, PDU_TYPE_CUSTOM_2 = 0xFF;
@@ -165,6 +166,12 @@ namespace ZentaVan.Library.Senders
 
                 if (pf < 0xF0 && ps == MasterAddress)
                 {
+                    // fuori da uno scambio DoWork, un messaggio peer-to-peer del dispositivo è spontaneo (es. chunk TUS)
+                    if (!_exchangeInProgress && pf == PDU_TYPE_CUSTOM_1)
+                    {
+                        RaiseBytesReceived(msg.DATA.Take(msg.LEN).ToArray(), msg.ID, pf, ps, false);
+                        continue;
+                    }
                     _responseQueue.Add(msg);
                     continue;
                 }
@@ -210,12 +217,14 @@ namespace ZentaVan.Library.Senders
                             {
                                 var completeData = bam.Data.Take(bam.ExpectedBytes).ToArray();
                                 _bamBuffer.Remove(key);
+                                RaiseBytesReceived(completeData, msg.ID, (byte)bam.PF, (byte)bam.PS, true);
                             }
                         }
                     }
                     continue;
                 }
                 var data = msg.DATA.Take(msg.LEN).ToArray();
+                RaiseBytesReceived(data, msg.ID, pf, ps, false);
             }
 
             LogProgress(FormatMsg(MessageType.Info, data: null, id: null, message: "ReceiveLoop END", msgLength: 0));
@@ -225,6 +234,7 @@ namespace ZentaVan.Library.Senders
         {
             List<byte> responseData = null;
             ushort channel = (ushort)Channel;
+            _exchangeInProgress = true;
             try
             {
 
@@ -410,6 +420,27 @@ namespace ZentaVan.Library.Senders
                 LogProgress(FormatMsg(MessageType.Error, null, null, "Eccezione invio messaggio: " + ex.Message, null));
                 return new CanTaskResult() { Success = false, Message = "Generic exception", MessageCode = -99 };
             }
+            finally
+            {
+                _exchangeInProgress = false;
+            }
+        }
+        private void RaiseBytesReceived(byte[] data, uint id29, byte pf, byte ps, bool isTp)
+        {
+            bool isBroadcast = ps == 0xFF;
+            BytesReceived?.Invoke(this, new BytesReceivedEventArgs(data, SenderType.CanJ1939, new CanJ1939Metadata
+            {
+                SourceAddress = (byte)(id29 & 0xFF),
+                DestinationAddress = isBroadcast ? null : ps,
+                IsBroadcast = isBroadcast,
+                Priority = (byte)((id29 >> 26) & 0x07),
+                PGN = pf < 0xF0 ? (uint)(pf << 8) : (uint)((pf << 8) | ps),
+                PF = pf,
+                PS = ps,
+                IsTp = isTp,
+                TotalBytes = data.Length,
+                Channel = Channel.ToString()
+            }));
         }
         private uint GetId29(byte pduType, byte priority, byte ps, byte sa)
         {

@@ -1,6 +1,5 @@
 using ZentaVan.Library;
 using ZentaVan.Library.DeviceProtocols;
-using ZentaVan.ViewModel;
 using System.ComponentModel;
 
 namespace ZentaVan

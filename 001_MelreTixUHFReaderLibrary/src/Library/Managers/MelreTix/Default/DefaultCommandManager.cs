@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Channels;
 using ZentaVan.Library.Senders;
 using ZentaVan.Library.Senders.TCP;
+using ZentaVan.Library.Senders.RS232;
 using System;
 using Microsoft.Extensions.Logging;
 
@@ -33,11 +34,11 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
 
         #region Pubbliche
 
-        public override CommandResponse ExecuteCommand(byte commandCode, byte[] payloadData, CommandExecutionOptions? options = null)
+        public override CommandResponse ExecuteCommand(byte commandCode, byte[]? commandParams = null, CommandExecutionOptions? options = null)
         {
             try
             {
-                byte[] packetToSend = BuildCommandPacket(commandCode, payloadData);
+                byte[] packetToSend = BuildCommandPacket(commandCode, commandParams);
 
                 Debug_WriteLine("[ExecuteCommand] TX: " + BitConverter.ToString(packetToSend));
                 _logger.LogInformation("[CmdMng] TX: " + BitConverter.ToString(packetToSend));
@@ -170,7 +171,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
                         }
                     }
 
-                    return GetCommandResponse(executeResult.Data); 
+                    return GetCommandResponse(Sender is SenderRs232 ? UnwrapFrame(executeResult.Data) : executeResult.Data); 
                 }
 
             }
@@ -299,7 +300,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
                             Debug_WriteLine("[BytesReceived] Raise SenderMessageReceivedEventArgs");
 
                             // Se caso di risposta spontanea (ad es. TAG ID), allora non fare il WaitAny di ExecuteCommand, ma emetti qui la risposta
-                            OnSpontaneousMessageReceived(sender, new SenderMessageReceivedEventArgs(0, validAsciiHexStringBytes, SenderMessageType.ValidCanTusTp));                            
+                            OnSpontaneousMessageReceived(sender, new SenderMessageReceivedEventArgs(0, validAsciiHexStringBytes, SenderMessageType.Generic));                            
                         }
                         // rimuovo e continuo
                         _buffer.RemoveRange(0, (etxPos + 1));
@@ -627,6 +628,23 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
 
             }
             return null;
+        }
+
+        /// <summary>
+        /// Estrae i byte di risposta da un pacchetto SOH addr STX payload-ascii-hex ETX CRC CR (risposta RS232).
+        /// Torna null se il pacchetto è incompleto, il CRC è errato o il payload non è ASCII HEX valido.
+        /// </summary>
+        private byte[]? UnwrapFrame(byte[]? frame)
+        {
+            int soh = frame == null ? -1 : Array.IndexOf(frame, (byte)0x01);
+            if (soh < 0 || frame!.Length - soh < 7)
+                return null;
+
+            var packet = frame.Skip(soh).ToArray();
+            if (packet[packet.Length - 3] != 0x03 || CalculateCrc8(packet, 2) != packet[packet.Length - 2])
+                return null;
+
+            return AsciiHexToBytes(packet.Skip(4).Take(packet.Length - 4 - 3).ToArray());
         }
 
         /// <summary>

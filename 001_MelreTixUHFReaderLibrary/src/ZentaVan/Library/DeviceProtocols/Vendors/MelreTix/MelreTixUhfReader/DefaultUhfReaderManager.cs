@@ -954,6 +954,12 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 return result;
             }
 
+            if (status != 0x00) // STATUS_OK
+            {
+                result.Success = false;
+                result.MessageCode = status;
+                return result;
+            }
 
             // Actual data  start 4
             const int dataOffset = ResponseOffset; 

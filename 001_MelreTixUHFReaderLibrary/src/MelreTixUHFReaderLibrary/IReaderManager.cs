@@ -1,0 +1,5 @@
+namespace ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader;
+
+public interface IReaderManager
+{
+}
