@@ -69,7 +69,7 @@ namespace ZentaVan
             // Lock Actions
             AvailableLockActionsBanks = new ObservableCollection<LockActionInfo>
             {
-                new LockActionInfo { Id = LockActions.Nothing, Name = "Don't change" },
+                new LockActionInfo { Id = LockActions.DontChange, Name = "Don't change" },
                 new LockActionInfo { Id = LockActions.Lock, Name = "Lock" },
                 new LockActionInfo { Id = LockActions.Unlock, Name = "Unlock" },
                 new LockActionInfo { Id = LockActions.PermanentlyLock, Name = "Permanently Lock" },
@@ -324,7 +324,7 @@ namespace ZentaVan
         {
             var task = Task.Factory.StartNew(() =>
             {
-                return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Generic>(ROMSections.General);
+                return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Generic>(ROMSections.Generic);
             }, TaskCreationOptions.LongRunning);
             ManagerResult<ROMParameters_Generic> resp = await task;
 
@@ -383,7 +383,7 @@ namespace ZentaVan
             {
                 var task = Task.Factory.StartNew(() =>
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antenna);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_Antennas>(ROMSections.Antennas);
                 }, TaskCreationOptions.LongRunning);
                 ManagerResult<ROMParameters_Antennas> resp = await task;
 
@@ -503,7 +503,7 @@ namespace ZentaVan
             {
                 var task = Task.Factory.StartNew(() =>
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.Frequencies);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_FrequenciesChannels>(ROMSections.ChannelsFrequencies);
                 }, TaskCreationOptions.LongRunning);
                 ManagerResult<ROMParameters_FrequenciesChannels> resp = await task;
 
@@ -597,13 +597,13 @@ namespace ZentaVan
 
         public List<RfModeOption> RfModes { get; } = new List<RfModeOption>
         {
-            new RfModeOption { Value = RfMode.ExtendedProfile_Mode1, Description = "Optimized Read Rate, Reverse Link Miller M=2" },
-            new RfModeOption { Value = RfMode.ExtendedProfile_Mode3, Description = "ETSI standard, Reverse Link Miller M=2" },
-            new RfModeOption { Value = RfMode.ExtendedProfile_Mode5, Description = "ETSI DRM, Reverse Link Miller M=4" },
-            new RfModeOption { Value = RfMode.RFMode11, Description = "Optimized Read Rate, Reverse Link FM0" },
-            new RfModeOption { Value = RfMode.RFMode12, Description = "ETSI standard, Reverse Link Miller M=2" },
-            new RfModeOption { Value = RfMode.RFMode13, Description = "Sensitivity mode, Reverse Link Miller M=8" },
-            new RfModeOption { Value = RfMode.RFMode15, Description = "Optimized Read Rate, Reverse Link Miller M=4" },
+            new RfModeOption { Value = RfMode.ReadRate_MillerM2, Description = "Optimized Read Rate, Reverse Link Miller M=2" },
+            new RfModeOption { Value = RfMode.Etsi_MillerM2, Description = "ETSI standard, Reverse Link Miller M=2" },
+            new RfModeOption { Value = RfMode.EtsiDrm_MillerM4, Description = "ETSI DRM, Reverse Link Miller M=4" },
+            new RfModeOption { Value = RfMode.ReadRate_FM0, Description = "Optimized Read Rate, Reverse Link FM0" },
+            new RfModeOption { Value = RfMode.Etsi_MillerM2_2, Description = "ETSI standard, Reverse Link Miller M=2" },
+            new RfModeOption { Value = RfMode.Sensitivity_MillerM8, Description = "Sensitivity mode, Reverse Link Miller M=8" },
+            new RfModeOption { Value = RfMode.ReadRate_MillerM4, Description = "Optimized Read Rate, Reverse Link Miller M=4" },
         };
 
         // Enumerativi
@@ -713,7 +713,7 @@ namespace ZentaVan
             {
                 var task = Task.Factory.StartNew(() =>
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_TAGSection>(ROMSections.Tag);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadROMParameters<ROMParameters_TAGSection>(ROMSections.Tags);
                 }, TaskCreationOptions.LongRunning);
                 ManagerResult<ROMParameters_TAGSection> resp1 = await task;
 
@@ -744,7 +744,7 @@ namespace ZentaVan
                     UseFastIDMode = resp.Data.UseFastIDMode;
 
                     UseAntennaPortAsIdentifierEffettivo = UseAntennaPortAsIdentifier;
-                    UseRssiMaxEffettivo = (resp.Data.RssiUsageMode == RssiUsageMode.MaxRSSI);
+                    UseRssiMaxEffettivo = (resp.Data.RssiUsageMode == RssiUsageMode.UseMaximumSeen);
 
                     return null;
                 }
@@ -885,7 +885,7 @@ namespace ZentaVan
         public int TotalTagCount => _ActiveTagCount + _ObsoleteTagCount;
 
         // Aggiorna (non sostituisce l'intera collection)
-        public void UpdateInventoryTags(List<InventoryTagInfo> newlyRead)
+        public virtual void UpdateInventoryTags(List<InventoryTagInfo> newlyRead)
         {
             Dictionary<string, InventoryTagInfo> newlyReadDetails = null;
             if (UseAntennaPortAsIdentifierEffettivo)
@@ -1053,6 +1053,44 @@ namespace ZentaVan
                     OnPropertyChanged(nameof(IsInventoryReading));
                 }
             }
+        }
+
+        // Stato della lettura inventario ripetuta (uc2_Inventory)
+        public event Action? InventoryRead_StateEvent;
+
+        public bool InventoryRead_IsReading
+        {
+            get => IsInventoryReading;
+            set
+            {
+                if (IsInventoryReading != value)
+                {
+                    IsInventoryReading = value;
+                    OnPropertyChanged(nameof(InventoryRead_IsReading));
+                    InventoryRead_StateEvent?.Invoke();
+                }
+            }
+        }
+
+        private bool _InventoryRead_SearchComplete;
+        public bool InventoryRead_SearchComplete
+        {
+            get => _InventoryRead_SearchComplete;
+            set
+            {
+                if (_InventoryRead_SearchComplete != value)
+                {
+                    _InventoryRead_SearchComplete = value;
+                    OnPropertyChanged(nameof(InventoryRead_SearchComplete));
+                    InventoryRead_StateEvent?.Invoke();
+                }
+            }
+        }
+
+        // Termina la lettura in corso
+        public void InventoryRead_StopProcess()
+        {
+            InventoryRead_IsReading = false;
         }
 
         public class InventoryTagInfo : INotifyPropertyChanged

@@ -22,6 +22,12 @@ public partial class MainWindow : Window
         // Create and register shared viewmodel for main window
         App.AppData.SharedViewModel = new vmMainWindow();
         DataContext = App.AppData.SharedViewModel;
+        Width = App.AppData.SharedViewModel.WindowStartWidth;
+        Height = App.AppData.SharedViewModel.WindowStartHeight;
+
+        // Mostra la view selezionata, ricreandola ad ogni cambio
+        App.AppData.SharedViewModel.PropertyChanged += ( s, e ) => { if( e.PropertyName == nameof( vmMainWindow.SelectedView ) ) ShowSelectedView(); };
+        ShowSelectedView();
 
         // Mostra la versione nel titolo
         var version = Assembly.GetExecutingAssembly().GetName().Version;
@@ -29,6 +35,29 @@ public partial class MainWindow : Window
 
         // Mostra l'icona definita per il vendor
         this.Icon = new System.Windows.Media.Imaging.BitmapImage( new Uri( $"pack://application:,,,/{App.AppData.BrandConfig.IcoFilename}" ) );
+    }
+
+
+    private void ShowSelectedView()
+    {
+        if( App.AppData.SharedViewModel.SelectedView == Views.Intro )
+        {
+            var intro = new uc0_Intro();
+            intro.Connected += uc0_Intro_OnConnected;
+            DynamicContent.Content = intro;
+        }
+        else if( App.AppData.ViewModelMain is SimpleInventory.vm0_Main )
+        {
+            var main = new SimpleInventory.uc0_Main();
+            main.Exit += uc0_Main_Exit;
+            DynamicContent.Content = main;
+        }
+        else
+        {
+            var main = new uc0_Main();
+            main.Exit += uc0_Main_Exit;
+            DynamicContent.Content = main;
+        }
     }
 
 

@@ -126,11 +126,11 @@ namespace ZentaVan
 
                     // (2) Build Sender configuration.
                     LoadingOverlay.Visibility = Visibility.Visible;
-                    var senderConfig = new SenderConfigTcp(deviceId: deviceId, ip: ipAddress.ToString(), port: portNumber);
+                    var senderConfig = new SenderConfigTcp(deviceId: deviceId, ipAddress: ipAddress.ToString(), port: portNumber);
 
                     // (3) Start a connection.
                     var logger = App.LoggerFactory!.CreateLogger<DefaultUhfReaderManager>();
-                    App.AppData.DeviceManager = new DefaultUhfReaderManager(senderConfig: senderConfig, logger: logger);
+                    App.AppData.DeviceManager = new DefaultUhfReaderManager(config: senderConfig, logger: logger);
 
                     App.AppData.SharedViewModel.CurrentDeviceId = deviceId; // Overwrite the current value!
                     App.AppData.SharedViewModel.CurrentMasterId = 0; // Overwrite the current value!
@@ -207,14 +207,14 @@ namespace ZentaVan
                     // (2) Build Sender configuration.
                     LoadingOverlay.Visibility = Visibility.Visible;
                     await Task.Delay(200);
-                    var senderConfig = new SenderConfigCanJ1939(masterId: masterId, deviceId: deviceId, channel: (SenderCanJ1939Channel)(int)vm.CAN_SelectedChannel.Value, baudRate: (SenderCanJ1939Baudrate)(int)vm.CAN_SelectedBaudRate.Value);
+                    var senderConfig = new SenderConfigCanJ1939(masterAddress: masterId, deviceAddress: deviceId, channel: (SenderCanJ1939Channel)(int)vm.CAN_SelectedChannel.Value, baudRate: (SenderCanJ1939Baudrate)(int)vm.CAN_SelectedBaudRate.Value);
 
                     App.AppData.SharedViewModel.CurrentDeviceId = deviceId; // Overwrite the current value!
                     App.AppData.SharedViewModel.CurrentMasterId = masterId; // Overwrite the current value!
 
                     // (3) Start a connection.
                     var logger = App.LoggerFactory!.CreateLogger<DefaultUhfReaderManager>();
-                    App.AppData.DeviceManager = new DefaultUhfReaderManager(senderConfig: senderConfig, logger: logger);
+                    App.AppData.DeviceManager = new DefaultUhfReaderManager(config: senderConfig, logger: logger);
 
                     App.AppData.DeviceManager.Connect();
 
@@ -297,7 +297,7 @@ namespace ZentaVan
                         // RSSI casuale tra 180 e 254
                         byte rssiByte = (byte)rnd.Next(180, 255);
 
-                        var tag = new vm0_Main.InventoryTagInfo(epcRaw: epc, tid: tid, antenna: antenna, rssi: rssiByte)
+                        var tag = new vm0_Main.InventoryTagInfo(epc: epc, tid: tid, antennaNumber: antenna, rssi: rssiByte)
                         {
                             ReadCount = rnd.Next(1, 20),
                             IsObsolete = false

@@ -1,7 +1,5 @@
-using MelreTixLibrary.Classes.UnSafeNative.Win32.ApplicationInitialization;
 using ZentaVan.Library.DeviceProtocols;
 using ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader;
-using ZentaVan.Library.DeviceProtocols.Vendors.Zebra.Rfid.External;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -234,7 +232,7 @@ namespace ZentaVan
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.FrequenciesChannels, settings);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.ChannelsFrequencies, settings);
                 }, TaskCreationOptions.LongRunning);
             });
             if(result.Success)
@@ -262,7 +260,7 @@ namespace ZentaVan
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.FrequenciesChannels);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.ChannelsFrequencies);
                 }, TaskCreationOptions.LongRunning);
             });
             if(resp.Success)
@@ -309,14 +307,14 @@ namespace ZentaVan
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.TAGSection, setTag);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.Tags, setTag);
                 }, TaskCreationOptions.LongRunning);
             });
             var respReader = await vm.RunBusyAsync(delegate
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.ReaderSection, setReader);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters(ROMSections.Reader, setReader);
                 }, TaskCreationOptions.LongRunning);
             });
             if(respTag.Success && respReader.Success)
@@ -344,14 +342,14 @@ namespace ZentaVan
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.TAGSection);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Tags);
                 }, TaskCreationOptions.LongRunning);
             });
             var respReader = await vm.RunBusyAsync(delegate
             {
                 return Task.Factory.StartNew(delegate
                 {
-                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.ReaderSection);
+                    return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ResetROMParametersToDefault(ROMSections.Reader);
                 }, TaskCreationOptions.LongRunning);
             });
             if(respTag.Success && respReader.Success)

@@ -46,8 +46,8 @@ namespace ZentaVan
             vm.Write_StartAddress = 0;
             vm.Read_StartAddress = 0;
 
-            vm.Read_SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == (byte)TagMemoryBank.Epc);
-            vm.Write_SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == (byte)TagMemoryBank.Epc);
+            vm.Read_SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == (byte)TagMemoryBank.EPC);
+            vm.Write_SelectedMemoryBank = vm.AvailableMemoryBanks.FirstOrDefault(b => b.Id == (byte)TagMemoryBank.EPC);
 
             vm.Read_BlockCount = 0;
             vm.Write_BlockCount = 0;

@@ -85,7 +85,7 @@ namespace ZentaVan
             vm.InventoryRead_SearchComplete = false;
             vm.ClearInventoryTags();
             t0 = DateTime.Now;
-            while (true)
+            while (vm.InventoryRead_IsReading)
             {
                 var r = await vm.RunBusyAsync(() => Task.Factory.StartNew(() => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).GetInventory(vm.GetAntennaInfo, vm.GetRssiInfo, inventoryDurationMs),
                                                             TaskCreationOptions.LongRunning));

@@ -8,6 +8,7 @@ namespace ZentaVan
         public uc1_Info()
         {
             this.InitializeComponent();
+            this.DataContext = App.AppData.ViewModelMain;
         }
 
     }

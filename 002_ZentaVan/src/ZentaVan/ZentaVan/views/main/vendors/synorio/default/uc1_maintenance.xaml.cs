@@ -31,7 +31,7 @@ namespace ZentaVan
 
         public uc1_Maintenance()
         {
-            vm = App.AppData.ViewModelMain;
+            vm = (vm0_Main)App.AppData.ViewModelMain;
             InitializeComponent();
             pnlFirmwareUpdateprogress.Visibility = Visibility.Hidden;
             pbFirmwareUpdateProgress.Value = 0;
@@ -166,7 +166,7 @@ namespace ZentaVan
         {
             try
             {
-                ManagerResultBase? resultValue = await vm.RFChangeActivation(false);
+                string? resultValue = await vm.RFChangeActivation(false);
 
                 if(resultValue != null)
                 {
@@ -184,7 +184,7 @@ namespace ZentaVan
         {
             try
             {
-                ManagerResultBase? resultValue = await vm.RFChangeActivation(true);
+                string? resultValue = await vm.RFChangeActivation(true);
 
                 if (resultValue != null)
                 {

@@ -80,7 +80,7 @@ namespace ZentaVan.SimpleInventory
                 {
                     return await Task.Factory.StartNew(() =>
                     {
-                        return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_Generic>(ROMSections.General, args);
+                        return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).WriteROMParameters<ROMParameters_Generic>(ROMSections.Generic, args);
                     }, TaskCreationOptions.LongRunning);
                 });
 
