@@ -52,12 +52,15 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
                         Debug_WriteLine("[ExecuteCommand] Lock Start");
 
                         // init receive - - - - - - - - 
-                        _commandCodeWaitingForResponse = commandCode;
-                        _response = null;
-                        _buffer.Clear();
-                        _responseReady.Reset();
-                        _isDisconnected = false;
-                        _disconnectedEvt.Reset();
+                        lock (_lock) // la ricezione può stare ancora consumando il buffer
+                        {
+                            _commandCodeWaitingForResponse = commandCode;
+                            _response = null;
+                            _buffer.Clear();
+                            _responseReady.Reset();
+                            _isDisconnected = false;
+                            _disconnectedEvt.Reset();
+                        }
                         // - - - - - - - - - - - - - - -
 
 
