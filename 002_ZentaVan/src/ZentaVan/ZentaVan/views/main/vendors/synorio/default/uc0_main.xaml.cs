@@ -24,8 +24,8 @@ namespace ZentaVan
             this.DataContext = vm;
 
             // Eventi della view di manutenzione (creata dal template)
-            AddHandler(uc1_Maintenance.DeviceResetEvent, new RoutedEventHandler(uc1_Maintenance_DeviceReset));
-            AddHandler(uc1_Maintenance.FirmwareUpgradeEvent, new RoutedEventHandler(uc1_Maintenance_FirmwareUpgrade));
+            AddHandler(uc1_Maintenance.DeviceResetEvent, new RoutedEventHandler(uc1_Maintenance_DeviceResetOrFirmwareUpgrade));
+            AddHandler(uc1_Maintenance.FirmwareUpgradeEvent, new RoutedEventHandler(uc1_Maintenance_DeviceResetOrFirmwareUpgrade));
         }
 
         private async void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -58,23 +58,8 @@ namespace ZentaVan
             this.vm.SelectedViewLevel1 = (ViewsMain)((Button)sender).Tag;
         }
 
-        private void uc1_Maintenance_DeviceReset(object sender, RoutedEventArgs e)
-        {
-            var window = Window.GetWindow(this);
-            if (window != null)
-            {
-                window.WindowState = WindowState.Normal;
-            }
-
-            if (App.AppData.DeviceManager.IsConnected)
-            {
-                App.AppData.DeviceManager.Disconnect();
-            }
-
-            this.RaiseEvent(new RoutedEventArgs(ExitEvent, this));
-        }
-
-        private void uc1_Maintenance_FirmwareUpgrade(object sender, RoutedEventArgs e)
+        // Dopo reset o aggiornamento firmware il dispositivo va riconnesso: torna alla view di connessione
+        private void uc1_Maintenance_DeviceResetOrFirmwareUpgrade(object sender, RoutedEventArgs e)
         {
             var window = Window.GetWindow(this);
             if (window != null)
