@@ -427,7 +427,7 @@ namespace ZentaVan.Library.Senders
         }
         private void RaiseBytesReceived(byte[] data, uint id29, byte pf, byte ps, bool isTp)
         {
-            bool isBroadcast = ps == 0xFF;
+            bool isBroadcast = isTp || ps == 0xFF; // qui i TP assemblati sono solo BAM, sempre broadcast
             BytesReceived?.Invoke(this, new BytesReceivedEventArgs(data, SenderType.CanJ1939, new CanJ1939Metadata
             {
                 SourceAddress = (byte)(id29 & 0xFF),
