@@ -2,7 +2,7 @@
 // stand-in (stubs/PCANBasic). Datagram = ID (uint32 LE) + LEN (1) + DATA (8) = 13 bytes; it answers to
 // the endpoint it last heard from. 29-bit id = priority<<26 | PF<<16 | PS<<8 | SA. No wrap on CAN:
 // raw packets [len lo][len hi][cmd][params].
-//   in : single frame PF 0xEF (PS = ECU), or RTS/CTS/DT/ACK (RTS on PF 0xEC; DT on PF 0xEB or 0xEC)
+//   in : single frame PF 0xEF (PS = ECU), or RTS/CTS/DT/ACK (RTS on PF 0xEC; DT on PF 0xEB)
 //   out: <= 8 bytes one PF 0xEF frame; <= CanTusThreshold bytes RTS/CTS/DT(0xEB)/ACK; longer a TUS
 //        stream (trigger [06 00][cmd][01][chunks hi][chunks lo], then [len][len][02][cmd][idx hi][idx lo]
 //        [<= 2 data bytes] from index 1, end index 0xFFFF); real-time tags broadcast (PF 0xFF or BAM).
@@ -82,9 +82,8 @@ sealed class CanPeer : IDisposable
     void OnTransport(byte pf, byte master, byte[] data)
     {
         if (_rx != null && Environment.TickCount64 - _rxStarted > 5000) _rx = null; // stale transfer
-        if (_rx != null && data[0] == _rxNext)
+        if (pf == PF_DT && _rx != null && data[0] == _rxNext)
         {
-            // DT from the master (SenderCanJ1939 sends them on PF 0xEC too: seq 0x10/0x11/0x13 are DT here)
             _rx.AddRange(data.Skip(1));
             if (++_rxNext <= _rxPackets) return;
             SendFrame(Id(7, PF_CM, master, _ecu), [ACK, (byte)_rxTotal, (byte)(_rxTotal >> 8), (byte)_rxPackets, 0xFF, .. _rxPgn]);

@@ -226,6 +226,7 @@ public sealed class Simulator : IDisposable
             case 0x1B: st = SetLocks(p); break;
             case 0x1C: st = Kill(p); break;
             case 0x33: st = FirmwareChunk(p); break;
+            case 0x97: data = [.. Enumerable.Range(0, 2000).Select(i => (byte)i)]; break; // TUS self-test: a 2,000-byte block 00..FF, always a TUS stream on CAN
             default: st = StUnknownCommand; break;
         }
         return Response(cmd, st, st == StOk ? data : null);

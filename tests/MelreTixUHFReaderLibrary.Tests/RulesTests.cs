@@ -108,6 +108,10 @@ public class RulesTests
             (generic.DeviceAddress, generic.OperationalMode, generic.InventoryDuration, generic.Tcp_IpAddress!.ToString(), generic.Tcp_SubnetMask!.ToString(),
              generic.Tcp_Gateway!.ToString(), generic.Tcp_Port, generic.Serial_BaudRate, generic.Serial_DataBits, generic.Serial_StopBits, generic.Serial_Parity));
 
+        // come la costruisce SimpleInventory.uc1_Configuration.btnWrite_Click: senza gateway
+        var noGateway = new ROMParameters_Generic { Tcp_IpAddress = IPAddress.Parse("127.0.0.2"), Tcp_SubnetMask = IPAddress.Parse("255.255.255.0"), Tcp_Port = 4001 }.ToBytes();
+        Assert.Equal(new byte[4], noGateway[11..15]);
+
         var antennas = RoundTrip(new ROMParameters_Antennas { Antennas = { new AntennaParameters { Number = 1, IsActive = true, TxPower = 2750, RxPower = 1234 }, new AntennaParameters { Number = 3 } } });
         Assert.Equal(new[] { (1, true, 2750, 1234), (3, false, 0, 0) }, antennas.Antennas.Select(a => ((int)a.Number, a.IsActive, (int)a.TxPower, (int)a.RxPower)));
 

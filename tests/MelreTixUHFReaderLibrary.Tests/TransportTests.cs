@@ -68,6 +68,40 @@ public class TransportTests
     }
 
     [Fact]
+    public void CanRealTimeTagsReachTagReceived()
+    {
+        var (sim, reader) = OnCan(ReaderJobsTests.Profile());
+        using (sim)
+        {
+            var seen = new System.Collections.Concurrent.ConcurrentBag<string>();
+            var any = new ManualResetEventSlim();
+            reader.TagReceived += (_, e) => { seen.Add($"{Convert.ToHexString(e.Data.Epc)}/{e.Data.AntennaNumber}/{e.Data.Rssi}"); any.Set(); };
+            var generic = reader.ReadROMParameters<ROMParameters_Generic>(ROMSections.Generic).Data;
+            generic.OperationalMode = 0x01;
+            generic.InventoryDuration = 1;
+            Assert.True(reader.WriteROMParameters(ROMSections.Generic, generic).Success);
+
+            Assert.True(any.Wait(5000));
+            Assert.Contains(seen, t => t is "E28011606000020A1B2C3D01/1/200" or "E28011606000020A1B2C3D02/2/185" or "3000AABBCCDD/4/150");
+            reader.Disconnect();
+        }
+    }
+
+    [Fact]
+    public void CanTestTusReturnsTheWholeTestBlock()
+    {
+        var (sim, reader) = OnCan(ReaderJobsTests.Profile());
+        using (sim)
+        {
+            var reply = reader.TestTus();
+            Assert.NotNull(reply);
+            Assert.Equal(new byte[] { 0xD2, 0x07, 0x97, 0x00 }, reply[..4]);                 // len 2 + 2000, stato 0
+            Assert.Equal(Enumerable.Range(0, 2000).Select(i => (byte)i), reply[4..]);
+            reader.Disconnect();
+        }
+    }
+
+    [Fact]
     public void CanInventoryTooLongForATransferComesAsATusStream()
     {
         var profile = new ReaderProfile();

@@ -296,7 +296,7 @@ namespace ZentaVan.Library.Senders
 
                             while (packetsToSend > 0 && sentPackets < totPacket)
                             {
-                                uint id29Stream = GetId29(PDU_TYPE_CM, 0x07, ECUAddress, MasterAddress);
+                                uint id29Stream = GetId29(PDU_TYPE_TP, 0x07, ECUAddress, MasterAddress);
                                 int len = Math.Min(7, taskData.Data.Length - (sentPackets * 7));
                                 byte[] streamData = new byte[len + 1];
                                 streamData[0] = (byte)(sentPackets + 1);

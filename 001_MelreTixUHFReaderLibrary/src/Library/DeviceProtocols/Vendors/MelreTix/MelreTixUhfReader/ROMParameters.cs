@@ -41,9 +41,9 @@ namespace ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader
             data[0] = DeviceAddress;
             data[1] = OperationalMode;
             data[2] = InventoryDuration;
-            Tcp_IpAddress.GetAddressBytes().CopyTo(data, 3);
-            Tcp_SubnetMask.GetAddressBytes().CopyTo(data, 7);
-            Tcp_Gateway.GetAddressBytes().CopyTo(data, 11);
+            (Tcp_IpAddress ?? IPAddress.Any).GetAddressBytes().CopyTo(data, 3);
+            (Tcp_SubnetMask ?? IPAddress.Any).GetAddressBytes().CopyTo(data, 7);
+            (Tcp_Gateway ?? IPAddress.Any).GetAddressBytes().CopyTo(data, 11);
             BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(15), (ushort)Tcp_Port);
             BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(17), (uint)Serial_BaudRate);
             data[21] = (byte)Serial_DataBits;

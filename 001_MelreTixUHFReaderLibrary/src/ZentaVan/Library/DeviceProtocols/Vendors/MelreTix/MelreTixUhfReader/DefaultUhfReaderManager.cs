@@ -52,7 +52,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     {
         try
         {
-            if (e.MessageType == SenderMessageType.Generic &&
+            if ((e.MessageType == SenderMessageType.Generic || e.MessageType == SenderMessageType.ValidCanTusTp) &&
                 e.RawData != null)
             {
                 var bytes = e.RawData;
