@@ -80,7 +80,7 @@ namespace ZentaVan
 
                 if (resultValue.Success)
                 {
-                    vm.SelectedAntennaPowerLoss = (resultValue.Data.ReturnLoss / 100M);
+                    vm.SelectedAntennaPowerLoss = resultValue.Data.ReturnLoss;
                 }
                 else
                 {
