@@ -3,7 +3,8 @@
 // the endpoint it last heard from. 29-bit id = priority<<26 | PF<<16 | PS<<8 | SA. No wrap on CAN:
 // raw packets [len lo][len hi][cmd][params].
 //   in : single frame PF 0xEF (PS = ECU), or RTS/CTS/DT/ACK (RTS on PF 0xEC; DT on PF 0xEB)
-//   out: <= 8 bytes one PF 0xEF frame; <= CanTusThreshold bytes RTS/CTS/DT(0xEB)/ACK; longer a TUS
+//   out: <= 8 bytes one PF 0xEF frame; <= CanTusThreshold bytes RTS/CTS/DT(0xEB)/ACK, each DT frame 8 bytes
+//        with the last one padded with 0xFF as J1939 has it (the total length is in the RTS); longer a TUS
 //        stream (trigger [06 00][cmd][01][chunks hi][chunks lo], then [len][len][02][cmd][idx hi][idx lo]
 //        [<= 2 data bytes] from index 1, end index 0xFFFF); real-time tags broadcast (PF 0xFF or BAM).
 using System.Collections.Concurrent;
@@ -143,7 +144,7 @@ sealed class CanPeer : IDisposable
         for (int seq = 1; seq <= packets; seq++)
         {
             var d = resp.AsSpan((seq - 1) * 7, Math.Min(7, resp.Length - (seq - 1) * 7));
-            SendFrame(Id(7, PF_DT, master, _ecu), [(byte)seq, .. d]); // LEN = 1 + true byte count
+            SendFrame(Id(7, PF_DT, master, _ecu), [(byte)seq, .. d, .. Enumerable.Repeat((byte)0xFF, 7 - d.Length)]); // 8 byte, the last one padded
             if (seq % 20 == 0) Thread.Sleep(1);
         }
         // the master handles about one frame every 50 ms
@@ -179,7 +180,7 @@ sealed class CanPeer : IDisposable
             {
                 Thread.Sleep(10);
                 var d = packet.AsSpan((seq - 1) * 7, Math.Min(7, packet.Length - (seq - 1) * 7));
-                SendFrame(Id(7, PF_DT, GLOBAL, _ecu), [(byte)seq, .. d]);
+                SendFrame(Id(7, PF_DT, GLOBAL, _ecu), [(byte)seq, .. d, .. Enumerable.Repeat((byte)0xFF, 7 - d.Length)]);
             }
             Thread.Sleep(10);
         }

@@ -66,7 +66,14 @@ public class ReaderJobsTests : IDisposable
     }
 
     [Fact]
-    public void ReadsProductCode() => Assert.Equal("MTX-UHF-R4", _reader.GetProductCode().Data);
+    public void ReadsProductCode_AlsoWhileAnotherThreadSendsCommands()
+    {
+        Assert.Equal("MTX-UHF-R4", _reader.GetProductCode().Data);
+        var other = Task.Run(() => Enumerable.Range(0, 20).Select(_ => _reader.GetFirmwareVersion().Data?.Version).ToList());
+        var mine = Enumerable.Range(0, 20).Select(_ => _reader.GetProductCode().Data).ToList();
+        Assert.All(mine, code => Assert.Equal("MTX-UHF-R4", code));
+        Assert.All(other.Result, version => Assert.Equal("v3.0.1", version));
+    }
 
     [Fact]
     public void ReadsFirmwareVersion() => Assert.Equal("v3.0.1", _reader.GetFirmwareVersion().Data.Version);
@@ -105,6 +112,18 @@ public class ReaderJobsTests : IDisposable
         Assert.True(_reader.FirmwareUpdate(image, progress.Add).Success);
         Assert.Equal(image, ota.ReceivedFirmware);
         Assert.Equal(100, progress.Last());
+
+        // da un thread con un contesto a thread singolo, come quello della UI, fermo nella chiamata
+        bool updated = false;
+        var ui = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext()); updated = _reader.FirmwareUpdate(image, null).Success; }) { IsBackground = true };
+        ui.Start();
+        Assert.True(ui.Join(10000) && updated);
+    }
+
+    /// <summary>The context of a single thread that is blocked in a call: what is posted to it never runs.</summary>
+    sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]
@@ -171,6 +190,7 @@ public class ReaderJobsTests : IDisposable
         Assert.Equal(count - 3, _reader.ReadBufferDataCount().Data);
         Assert.True(_reader.ResetBuffer().Success);
         Assert.Equal(0, _reader.ReadBufferDataCount().Data);
+        Assert.Equal(Simulator.StInvalidParams, _reader.ReadBufferData(0, false).MessageCode); // zero record: il lettore rifiuta
     }
 
     [Fact]

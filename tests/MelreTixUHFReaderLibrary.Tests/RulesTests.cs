@@ -71,10 +71,11 @@ public class RulesTests
     }
 
     [Fact]
-    public void CanReplyForAnotherCommandIsInvalid_AndTusChunksOutOfOrderEndTheStreamAsError()
+    public void CanReplyForAnotherCommandIsInvalid_NoReplyIsATimeout_AndTusChunksOutOfOrderEndTheStreamAsError()
     {
         using var peer = new FakeCanPeer(0x20, cmd => cmd[2] == 0x30
             ? new[] { new byte[] { 0x02, 0x00, 0x31, 0x00 } }                       // reset risposto come un altro comando
+            : cmd[2] == 0x34 ? Array.Empty<byte[]>()                                 // versione: nessuna risposta
             : new[]
             {
                 new byte[] { 0x06, 0x00, cmd[2], 0x01, 0x00, 0x02 },                  // TUS: seguono 2 chunk
@@ -87,6 +88,7 @@ public class RulesTests
         try
         {
             Assert.Equal(-202, reader.DeviceReset().MessageCode);
+            Assert.Equal(-93, reader.GetFirmwareVersion().MessageCode);               // dopo 10 s di attesa
             Assert.Equal(-195, reader.GetInventory(false, false).MessageCode);
         }
         finally

@@ -24,8 +24,11 @@ public class TransportTests
             for (int i = 0; i < 50 && !(File.Exists(simEnd) && File.Exists(libEnd)); i++)
                 Thread.Sleep(100);
             using var sim = new Simulator(new SimulatorOptions { HttpPort = 0, SerialPath = simEnd, Log = _ => { } }, ReaderJobsTests.Profile()).Start();
+            using (var line = new FileStream(simEnd, FileMode.Open, FileAccess.Write))
+                line.WriteByte(0x00);                                          // un byte del dispositivo prima dell'apertura
             var reader = new DefaultUhfReaderManager(new SenderConfigRs232(1, libEnd, 115200, 8, 1, "None"));
-            Assert.True(reader.Connect());
+            var connect = Task.Run(reader.Connect);
+            Assert.True(connect.Wait(5000) && connect.Result);
 
             Assert.Equal("MTX-UHF-R4", reader.GetProductCode().Data);
             var tags = new ROMParameters_TAGSection { Session = SessionType.Session2, Target = TargetType.B, RfMode = RfMode.ReadRate_FM0, QValue = 3 };
@@ -59,6 +62,10 @@ public class TransportTests
         {
             Assert.True(reader.DeviceReset().Success);                       // risposta di 4 byte: un frame
             Assert.Equal("MTX-UHF-R4", reader.GetProductCode().Data);         // 14 byte: RTS/CTS/DT/ACK
+            Assert.Equal("v3.0.1", reader.GetFirmwareVersion().Data.Version);  // 10 byte: l'ultimo DT ha 4 byte di riempimento
+            var other = Task.Run(() => Enumerable.Range(0, 5).Select(_ => reader.GetFirmwareVersion().Data?.Version).ToList());
+            Assert.All(Enumerable.Range(0, 5).Select(_ => reader.GetProductCode().Data).ToList(), code => Assert.Equal("MTX-UHF-R4", code));
+            Assert.All(other.Result, version => Assert.Equal("v3.0.1", version));
             var generic = reader.ReadROMParameters<ROMParameters_Generic>(ROMSections.Generic).Data;
             generic.InventoryDuration = 42;
             Assert.True(reader.WriteROMParameters(ROMSections.Generic, generic).Success); // comando di 28 byte

@@ -103,12 +103,12 @@ namespace ZentaVan.Library.Senders.RS232
 
                 _serialPort.Open();
                 while (_serialPort.BytesToWrite > 0) { } ;
-                while (_serialPort.BytesToRead > 0) { } ; // aspetta finchè tutto il buffer è trasmesso
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); } ; // scarta ciò che il dispositivo ha già mandato
                 while (_serialPort.BytesToWrite > 0) { } ;
-                while (_serialPort.BytesToRead > 0) { } ; // aspetta finchè tutto il buffer è trasmesso
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); } ; // scarta ciò che il dispositivo ha già mandato
                 System.Threading.Thread.Sleep(100);
                 while (_serialPort.BytesToWrite > 0) { } ;
-                while (_serialPort.BytesToRead > 0) { } ; // aspetta finchè tutto il buffer è trasmesso
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); } ; // scarta ciò che il dispositivo ha già mandato
 
                 _serialPort.DiscardInBuffer();
                 _serialPort.DiscardOutBuffer();

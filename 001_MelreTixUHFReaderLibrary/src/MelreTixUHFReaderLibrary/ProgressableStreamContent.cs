@@ -28,10 +28,10 @@ public class ProgressableStreamContent : HttpContent
             byte[] buffer = new byte[_bufferSize];
             int bytesRead;
 
-            while ((bytesRead = await ms.ReadAsync(buffer, 0, buffer.Length)) > 0)
+            while ((bytesRead = await ms.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
             {
                 // Scrive i dati nello stream
-                await stream.WriteAsync(buffer, 0, bytesRead);
+                await stream.WriteAsync(buffer, 0, bytesRead).ConfigureAwait(false);
                 bytesSent += bytesRead;
 
                 // Invoca il callback per il progresso

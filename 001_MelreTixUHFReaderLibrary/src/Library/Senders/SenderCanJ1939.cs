@@ -328,6 +328,7 @@ namespace ZentaVan.Library.Senders
                     byte tpPgnMsb = 0;
                     byte tpPackCounter = 1;
                     byte tpPackLastReceived = 0;
+                    bool replied = false;
 
                     DateTime t2 = DateTime.Now.AddSeconds(10);
                     while (DateTime.Now < t2)
@@ -352,6 +353,7 @@ namespace ZentaVan.Library.Senders
                                     {
                                         responseData.AddRange(msg.DATA.Take(msg.LEN).ToList());
                                         LogProgress(FormatMsg(MessageType.RX, msg.ID, msg.DATA, null, msg.LEN));
+                                        replied = true;
                                         break;
                                     }
                                 }
@@ -373,7 +375,7 @@ namespace ZentaVan.Library.Senders
                             else if (bamRtsOk && pf == PDU_TYPE_TP && sa == ECUAddress && msg.DATA[0] > 0)
                             {
                                 byte thisPackNumber = msg.DATA[0];
-                                responseData.AddRange(msg.DATA.Skip(1).Take(msg.LEN - 1).ToList());
+                                responseData.AddRange(msg.DATA.Skip(1).Take(Math.Min(msg.LEN - 1, tpTotalLen - responseData.Count)).ToList()); // l'ultimo pacchetto è riempito fino a 8 byte
                                 tpPackLastReceived = thisPackNumber;
                                 LogProgress(FormatMsg(MessageType.RX, msg.ID, msg.DATA, $"#{thisPackNumber}", msg.LEN));
                             }
@@ -402,12 +404,15 @@ namespace ZentaVan.Library.Senders
 
                                     r = PCANBasic.Write(channel, ref sendMsgACK);
                                     LogProgress(FormatMsg(MessageType.TX, sendMsgACK.ID, sendMsgACK.DATA, "ACK", sendMsgACK.LEN));
+                                    replied = true;
                                     break;
                                 }
                             }
                             Thread.Sleep(50);
                         }
                     }
+                    if (!replied)
+                        return new CanTaskResult() { Success = false, Message = "Timeout", MessageCode = -93 };
                 }
 
                 Console.Write("\r\nFine Comando.\r\n" + new string('-', 80));
@@ -417,6 +422,8 @@ namespace ZentaVan.Library.Senders
             {
                 Console.Write("\r\nFine Comando.\r\n" + new string('-', 80));
                 PCANBasic.Uninitialize(channel);
+                _listening = false; // canale chiuso: la ricezione si ferma e i comandi tornano "Unconnected"
+                IsConnected = false;
                 LogProgress(FormatMsg(MessageType.Error, null, null, "Eccezione invio messaggio: " + ex.Message, null));
                 return new CanTaskResult() { Success = false, Message = "Generic exception", MessageCode = -99 };
             }

@@ -45,6 +45,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
 
                 var dataToExecute = BuildExecuteCommandData(packetToSend, options);
 
+                lock (_lock2) // un comando alla volta per tutto lo scambio, attesa della risposta compresa
                 if (Sender is SenderTcp)
                 {
                     lock (_lock2)

@@ -321,8 +321,8 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
                 // Send POST
-                var response = await client.PostAsync(url, content);
-                var responseString = await response.Content.ReadAsStringAsync();
+                var response = await client.PostAsync(url, content).ConfigureAwait(false);
+                var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -1099,6 +1099,13 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 result.Success = false;
                 result.Message = errorMessage;
                 result.MessageCode = -202; // Invalid header
+                return result;
+            }
+
+            if (status != 0x00) // STATUS_OK
+            {
+                result.Success = false;
+                result.MessageCode = status;
                 return result;
             }
 
