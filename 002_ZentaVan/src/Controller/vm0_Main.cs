@@ -105,12 +105,12 @@ namespace ZentaVan
         public async Task RunBusyAsync(Func<Task> action)
         {
             IsBusy = true;
-            if (!App.AppData.DeviceManager.IsConnected)
-            {
-                App.AppData.DeviceManager.Connect();
-            }
             try
             {
+                if (!App.AppData.DeviceManager.IsConnected)
+                {
+                    App.AppData.DeviceManager.Connect();
+                }
                 await action();
             }
             finally
@@ -122,12 +122,12 @@ namespace ZentaVan
         public async Task<T> RunBusyAsync<T>(Func<Task<T>> action)
         {
             IsBusy = true;
-            if (!App.AppData.DeviceManager.IsConnected)
-            {
-                App.AppData.DeviceManager.Connect();
-            }
             try
             {
+                if (!App.AppData.DeviceManager.IsConnected)
+                {
+                    App.AppData.DeviceManager.Connect();
+                }
                 return await action();
             }
             finally

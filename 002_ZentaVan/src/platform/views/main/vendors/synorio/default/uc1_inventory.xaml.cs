@@ -71,6 +71,7 @@ namespace ZentaVan
         private void uc1_Inventory_Unloaded(object sender, RoutedEventArgs e)
         {
             vm.IsInventoryReading = false;
+            _obsoleteCheckTimer.Stop();
 
             vm.ClearInventoryTags();
 
