@@ -48,11 +48,12 @@ sealed class CanPeer : IDisposable
 
     static uint Id(byte priority, byte pf, byte ps, byte sa) => (uint)(priority << 26 | pf << 16 | ps << 8 | sa);
 
-    void SendFrame(uint id, ReadOnlySpan<byte> data)
+    /// <param name="fullFrame">LEN 8 whatever the data: the bytes after it are the 0xFF padding (TP data frames)</param>
+    void SendFrame(uint id, ReadOnlySpan<byte> data, bool fullFrame = false)
     {
         var dg = new byte[13];
         BitConverter.GetBytes(id).CopyTo(dg, 0); // little-endian, as the PCAN-Basic stand-in reads it
-        dg[4] = (byte)data.Length;
+        dg[4] = fullFrame ? (byte)8 : (byte)data.Length;
         dg.AsSpan(5).Fill(0xFF);
         data.CopyTo(dg.AsSpan(5));
         var peer = _peer;
@@ -144,7 +145,7 @@ sealed class CanPeer : IDisposable
         for (int seq = 1; seq <= packets; seq++)
         {
             var d = resp.AsSpan((seq - 1) * 7, Math.Min(7, resp.Length - (seq - 1) * 7));
-            SendFrame(Id(7, PF_DT, master, _ecu), [(byte)seq, .. d, .. Enumerable.Repeat((byte)0xFF, 7 - d.Length)]); // 8 byte, the last one padded
+            SendFrame(Id(7, PF_DT, master, _ecu), [(byte)seq, .. d], fullFrame: true);
             if (seq % 20 == 0) Thread.Sleep(1);
         }
         // the master handles about one frame every 50 ms
@@ -180,7 +181,7 @@ sealed class CanPeer : IDisposable
             {
                 Thread.Sleep(10);
                 var d = packet.AsSpan((seq - 1) * 7, Math.Min(7, packet.Length - (seq - 1) * 7));
-                SendFrame(Id(7, PF_DT, GLOBAL, _ecu), [(byte)seq, .. d, .. Enumerable.Repeat((byte)0xFF, 7 - d.Length)]);
+                SendFrame(Id(7, PF_DT, GLOBAL, _ecu), [(byte)seq, .. d], fullFrame: true);
             }
             Thread.Sleep(10);
         }
