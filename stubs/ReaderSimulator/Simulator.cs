@@ -1,5 +1,5 @@
 // STAND-IN for the MelreTix UHF reader device (no real reader is available here).
-// It plays the device's side of the protocol that the library (001_MelreTixUHFReaderLibrary) speaks:
+// It plays the device's side of the protocol that the library (MelreTixUHFReaderLibrary) speaks:
 // packets [len lo][len hi][cmd][params] -> [len lo][len hi][cmd][status][data], len = total - 2,
 // over TCP and a serial pty (SOH/ASCII-hex/CRC wrap, WireTransports.cs), HTTP OTA, and CAN J1939 on the
 // UDP bus of the PCAN-Basic stand-in (CanPeer.cs). It keeps the device state: ROM sections, RF on/off,

@@ -1,5 +1,5 @@
 // Example: connect to a MelreTix UHF reader over TCP, print product code, firmware version and one inventory.
-// Usage: dotnet run --project 001_MelreTixUHFReaderLibrary/example -- <ip> <port> <deviceId>
+// Usage: dotnet run --project MelreTixUHFReaderLibrary/example -- <ip> <port> <deviceId>
 using ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader;
 using ZentaVan.Library.Senders;
 
