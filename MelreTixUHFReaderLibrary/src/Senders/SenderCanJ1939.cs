@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Peak.Can.Basic.BackwardCompatibility;
+using ZentaVan.Library.Senders.CanJ1939;
 namespace ZentaVan.Library.Senders
 {
 #pragma warning disable CA1416 // Questa chiamata è valida solo su 'windows'.
@@ -15,8 +16,8 @@ namespace ZentaVan.Library.Senders
         public event EventHandler<DisconnectedEventArgs>? Disconnected;
         public event EventHandler<BytesReceivedEventArgs>? BytesReceived;
 
-        public ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Channel Channel { get; private set; } = ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Channel.USBBUS1;
-        public ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Baudrate BaudRate { get; private set; } = ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Baudrate.BAUD_250K;
+        public SenderCanJ1939Channel Channel { get; private set; } = SenderCanJ1939Channel.USBBUS1;
+        public SenderCanJ1939Baudrate BaudRate { get; private set; } = SenderCanJ1939Baudrate.BAUD_250K;
         public bool IsConnected { get; private set; }
         public byte ECUAddress { get; private set; }
         public byte MasterAddress { get; private set; }
@@ -32,7 +33,7 @@ namespace ZentaVan.Library.Senders
 
         private BlockingCollection<TPCANMsg> _responseQueue = new BlockingCollection<TPCANMsg>();
         private readonly Dictionary<byte, IncomingBam> _bamBuffer = new Dictionary<byte, IncomingBam>();
-        public SenderCanJ1939(byte masterAddress, byte ecuAddress, ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Baudrate baudRate, ZentaVan.Library.Senders.CanJ1939.SenderCanJ1939Channel channel, byte defaultPriority = 7)
+        public SenderCanJ1939(byte masterAddress, byte ecuAddress, SenderCanJ1939Baudrate baudRate, SenderCanJ1939Channel channel, byte defaultPriority = 7)
         {
             ECUAddress = ecuAddress;
             MasterAddress = masterAddress;
@@ -133,7 +134,6 @@ namespace ZentaVan.Library.Senders
             }
             else
             {
-                var _ = new TPCANTimestamp();
                 return PCANBasic.Read(channel, out msg, out _);
             }
         }
@@ -200,23 +200,20 @@ namespace ZentaVan.Library.Senders
                                 Expiration = DateTime.Now.AddSeconds(2)
                             };
 
-                            byte key = sa;
-                            _bamBuffer[key] = bamObj;
+                            _bamBuffer[sa] = bamObj;
                         }
                     }
                     else if (pf == PDU_TYPE_TP && msg.LEN >= 2)
                     {
-                        byte key = sa;
-                        if (_bamBuffer.TryGetValue(key, out var bam))
+                        if (_bamBuffer.TryGetValue(sa, out var bam))
                         {
-                            byte seq = msg.DATA[0];
                             int copyLen = msg.LEN - 1;
                             bam.Data.AddRange(msg.DATA.Skip(1).Take(copyLen));
 
                             if (bam.Data.Count >= bam.ExpectedBytes)
                             {
                                 var completeData = bam.Data.Take(bam.ExpectedBytes).ToArray();
-                                _bamBuffer.Remove(key);
+                                _bamBuffer.Remove(sa);
                                 RaiseBytesReceived(completeData, msg.ID, (byte)bam.PF, (byte)bam.PS, true);
                             }
                         }
@@ -280,13 +277,12 @@ namespace ZentaVan.Library.Senders
                         }
                         else if (r == TPCANStatus.PCAN_ERROR_OK)
                         {
-                            uint sa = (uint)(rm.ID & 0xFF);
-                            uint rxPf = (uint)(rm.ID >> 16) & 0xFF;
+                            uint sa = rm.ID & 0xFF;
+                            uint rxPf = (rm.ID >> 16) & 0xFF;
                             //Intercettazione pacchetto stream
                             if (packetsToSend == 0 && rxPf == PDU_TYPE_CM && sa == ECUAddress && rm.DATA[0] == CM_CTRL_CTS)
                             {
                                 byte nPackets = rm.DATA[1];
-                                byte nextPacketToSend = rm.DATA[2];
                                 packetsToSend = nPackets;
                             }
                             else if (sentPackets >= totPacket && rxPf == PDU_TYPE_CM && sa == ECUAddress && rm.DATA[0] == CM_CTRL_ACK)
@@ -343,11 +339,11 @@ namespace ZentaVan.Library.Senders
                         }
                         if (r == TPCANStatus.PCAN_ERROR_OK)
                         {
-                            uint sa = (uint)(msg.ID & 0xFF);
-                            uint pf = (uint)(msg.ID >> 16) & 0xFF;
+                            uint sa = msg.ID & 0xFF;
+                            uint pf = (msg.ID >> 16) & 0xFF;
                             if (!bamRtsOk)
                             {
-                                if (pf == PDU_TYPE_CUSTOM_1 || pf == 0xFF)
+                                if (pf == PDU_TYPE_CUSTOM_1 || pf == PDU_TYPE_CUSTOM_2)
                                 {
                                     if (sa == ECUAddress)
                                     {

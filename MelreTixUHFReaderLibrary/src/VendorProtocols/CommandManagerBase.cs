@@ -53,11 +53,10 @@ namespace ZentaVan.Library.VendorProtocols
 
         protected virtual ISenderCommandData BuildExecuteCommandData(byte[] commandData, CommandExecutionOptions? options)
         {
-            var executeCommandData = new ExecuteCommandData
+            return new ExecuteCommandData
             {
                 Data = commandData
             };
-            return executeCommandData;
         }
     }
 

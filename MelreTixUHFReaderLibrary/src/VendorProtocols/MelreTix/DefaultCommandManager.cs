@@ -90,7 +90,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
                     if (idx == WaitHandle.WaitTimeout)
                     {
                         Debug_WriteLine("[ExecuteCommand] END - Timeout");
-                        return new CommandResponse { Success = false, Message = "Timeout", MessageCode = (int)MelreTixRs232CommandResponseErrorCodes.ReponseTimeout };
+                        return new CommandResponse { Success = false, Message = "Timeout", MessageCode = (int)MelreTixRs232CommandResponseErrorCodes.ResponseTimeout };
                     }
 
                     if (idx == 1 || _isDisconnected)
@@ -737,14 +737,12 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
             // Con opzioni CAN o timeout esplicito, usa la view CAN-specific
             if (options?.CanOptions != null || (options != null && options.ReceiveTimeoutMs.HasValue))
             {
-                var cmd = new ExecuteCommandDataCanJ1939
+                return new ExecuteCommandDataCanJ1939
                 {
                     Data = wrapped,
                     CustomPriority = options.CanOptions?.CustomPriority,
                     Timeout = options.ReceiveTimeoutMs
                 };
-
-                return cmd;
             }
 
             // Altrimenti passiamo i byte wrappati "grezzi"

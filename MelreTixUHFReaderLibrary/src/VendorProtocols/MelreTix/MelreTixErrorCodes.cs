@@ -12,7 +12,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
 
     internal enum MelreTixRs232CommandResponseErrorCodes
     {
-        ReponseTimeout = -93
+        ResponseTimeout = -93
     }
 
     internal enum MelreTixCanCommandResponseErrorCodes

@@ -141,9 +141,9 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         var result = new ManagerResult<string>();
         try
         {
-            const byte CommandCode = 0xE9;
+            const byte CommandCode = UhfReaderCommandCode.ProductCode;
 
-            // Call command manager using EXACT delegation as generic pass-through
+            // Call command manager
             var response = _commandManager.ExecuteCommand(
                 CommandCode,
                 commandParams: null);
@@ -163,7 +163,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -182,7 +182,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "ProductCode payload missing.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -197,7 +197,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         catch (Exception ex)
         {
             result.Success = false;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
             result.Message = "Exception during GetProductCode: " + ex.Message;
         }
 
@@ -220,9 +220,9 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
 
         try
         {
-            const byte CommandCode = 0x34;
+            const byte CommandCode = UhfReaderCommandCode.ReadFirmwareVersion;
 
-            // Call command manager using EXACT delegation as generic pass-through
+            // Call command manager
             var response = _commandManager.ExecuteCommand(
                 CommandCode,
                 commandParams: null);
@@ -242,7 +242,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -261,7 +261,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "FirmwareVersion payload missing.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -276,7 +276,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         catch (Exception ex)
         {
             result.Success = false;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
             result.Message = "Exception during GetFirmwareVersion: " + ex.Message;
         }
 
@@ -332,7 +332,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 {
                     result.Success = false;
                     result.Message = "Command execution failed.";
-                    result.MessageCode = -204;
+                    result.MessageCode = UhfReaderManagerErrorCodes.DeviceCommandError;
                     return result;
                 }
             }
@@ -342,7 +342,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during FirmwareUpdate: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -350,7 +350,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
 
     public ManagerResultBase FirmwareUpdateStandard(byte[] binaryByteCode, Action<int>? progressCallback)
     {
-        const byte CommandCode = 0x33;
+        const byte CommandCode = UhfReaderCommandCode.FirmwareUpdate;
 
         ManagerResultBase result = new ManagerResultBase();
 
@@ -360,7 +360,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Firmware binary is empty.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -386,7 +386,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
 
                 Array.Copy(binaryByteCode, offset, chunk, 2, currentChunkSize);
 
-                var responseHex = _commandManager.ExecuteCommand(
+                var response = _commandManager.ExecuteCommand(
                     CommandCode,
                     commandParams: chunk,
                     options: new CommandExecutionOptions
@@ -394,21 +394,21 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                         ReceiveTimeoutMs = 10000, 
                     });
 
-                if (!responseHex.Success)
+                if (!response.Success)
                 {
                     result.Success = false;
-                    result.Message = $"Command execution failed at chunk {i}: {responseHex.Message}";
-                    result.MessageCode = responseHex.MessageCode;
+                    result.Message = $"Command execution failed at chunk {i}: {response.Message}";
+                    result.MessageCode = response.MessageCode;
                     return result;
                 }
 
                 byte status;
                 string errorMessage;
-                if (!CheckResponseHeader(responseHex.RawData!, CommandCode, out status, out errorMessage))
+                if (!CheckResponseHeader(response.RawData!, CommandCode, out status, out errorMessage))
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -202;
+                    result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                     return result;
                 }
 
@@ -451,7 +451,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Empty response after firmware update.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -461,7 +461,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during FirmwareUpdate: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -471,13 +471,13 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x0030 – Reset Device
     public ManagerResultBase DeviceReset()
     {
-        const byte CommandCode = 0x30;
+        const byte CommandCode = UhfReaderCommandCode.DeviceReset;
 
         ManagerResultBase result = new ManagerResultBase();
 
         try
         {
-            // Call command manager using EXACT delegation as generic pass-through
+            // Call command manager
             var response = _commandManager.ExecuteCommand(
                 CommandCode,
                 commandParams: null);
@@ -497,7 +497,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -514,7 +514,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ResetDevice: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -523,7 +523,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x0039 – Set Device Activation State
     public ManagerResultBase SetDeviceActivationState(bool isActive)
     {
-        const byte CommandCode = 0x39;
+        const byte CommandCode = UhfReaderCommandCode.SetActivationStatus;
         ManagerResultBase result = new ManagerResultBase();
 
         try
@@ -550,7 +550,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -567,7 +567,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during SetDeviceActivationState: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -576,7 +576,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x00FE – Read Reflected Power
     public ManagerResult<ReflectedPowerData> ReadReflectedPower(byte antennaNumber)
     {
-        const byte CommandCode = 0xFE;
+        const byte CommandCode = UhfReaderCommandCode.ReadReflectedPower;
         ManagerResult<ReflectedPowerData> result = new ManagerResult<ReflectedPowerData>();
 
         try
@@ -603,7 +603,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -621,7 +621,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Empty or invalid reflected power response.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -639,7 +639,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ReadReflectedPower: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -648,7 +648,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x00D4 – Perform Antennas Autotuning
     public ManagerResultBase PerformAntennasAutotuning()
     {
-        const byte CommandCode = 0xD4;
+        const byte CommandCode = UhfReaderCommandCode.AutoTuningAntennas;
         var result = new ManagerResultBase();
         try
         {
@@ -669,7 +669,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -686,7 +686,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during PerformAntennasAutotuning: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -695,7 +695,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x003D – Write ROM parameter section
     public ManagerResultBase WriteROMParameters<T>(ROMSections section, T data) where T : IROMParameters, new()
     {
-        const byte CommandCode = 0x3D;
+        const byte CommandCode = UhfReaderCommandCode.WriteRomParameters;
 
         ManagerResultBase result = new ManagerResultBase();
 
@@ -705,7 +705,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "ROM parameter data is null.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -715,19 +715,19 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "ROM parameter data serialization failed.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
             // Build new byte[] with section code first, followed by the data payload
-            byte[] params07 = new byte[1 + sectionData.Length];
-            params07[0] = (byte)section;  // First byte = section ID (0x00–0x07)
-            Array.Copy(sectionData, 0, params07, 1, sectionData.Length);
+            byte[] paramsBytes = new byte[1 + sectionData.Length];
+            paramsBytes[0] = (byte)section;  // First byte = section ID (0x00–0x07)
+            Array.Copy(sectionData, 0, paramsBytes, 1, sectionData.Length);
 
             // Call command manager delegate
             var response = _commandManager.ExecuteCommand(
                 CommandCode,
-                commandParams: params07,
+                commandParams: paramsBytes,
                 options: new CommandExecutionOptions
                 {
                     ReceiveTimeoutMs = 10000, 
@@ -748,7 +748,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202; 
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat; 
                 return result;
             }
 
@@ -765,7 +765,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during WriteROMParameters: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -774,7 +774,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x003E – Read ROM parameter section
     public ManagerResult<T> ReadROMParameters<T>(ROMSections section) where T : IROMParameters, new()
     {
-        const byte CommandCode = 0x3E;
+        const byte CommandCode = UhfReaderCommandCode.ReadRomParameters;
 
         ManagerResult<T> result = new ManagerResult<T>();
 
@@ -801,7 +801,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -822,7 +822,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Empty or invalid reflected power response.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -837,7 +837,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ReadROMParameters: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -846,7 +846,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x0031 – Reset ROM parameter section to default values
     public ManagerResultBase ResetROMParametersToDefault(ROMSections section)
     {
-        const byte CommandCode = 0x31;
+        const byte CommandCode = UhfReaderCommandCode.ResetRomParametersToDefault;
         var result = new ManagerResultBase();
 
         try
@@ -874,7 +874,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -892,7 +892,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ResetROMParametersToDefault: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -904,7 +904,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         bool includeRSSI,
         int? timeoutMs = null)
     {
-        const byte CommandCode = 0x18;
+        const byte CommandCode = UhfReaderCommandCode.GetInventory;
         var result = new ManagerResult<InventoryData>();
 
         try
@@ -943,14 +943,14 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 return result;
             }
 
-            // 3) Validate command header (length, command code, status byte)
+            // Validate command header (length, command code, status byte)
             byte status;
             string errorMessage;
             if (!CheckResponseHeader(response.RawData!, CommandCode, out status, out errorMessage))
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202; // Invalid header
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat; // Invalid header
                 return result;
             }
 
@@ -976,7 +976,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 if (pos >= response.RawData!.Length)
                     break;
 
-                // Read EPC length (in 16-bit words), convert to byte count = EelWords * 2
+                // Read EPC length (in 16-bit words), convert to byte count = epcLengthWords * 2
                 byte epcLengthWords = response.RawData[pos++];
                 byte tidLengthWords = response.RawData[pos++];
 
@@ -988,7 +988,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -205; // Payload incomplete
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse; // Payload incomplete
                     result.Data = inventoryData;
                     return result;
                 }
@@ -1052,7 +1052,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during GetInventory: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1061,7 +1061,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x0006 – Read tags stored in the tag buffer
     public ManagerResult<InventoryData> ReadBufferData(byte maxRecords, bool deleteAfterReading)
     {
-        const byte CommandCode = 0x06;
+        const byte CommandCode = UhfReaderCommandCode.ReadBufferData;
         var result = new ManagerResult<InventoryData>();
 
         try
@@ -1098,7 +1098,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202; // Invalid header
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat; // Invalid header
                 return result;
             }
 
@@ -1135,7 +1135,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 {
                     result.Success = false;
                     result.Message = errorMessage;
-                    result.MessageCode = -205; // Payload incomplete
+                    result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse; // Payload incomplete
                     result.Data = inventoryData;
                     return result;
                 }
@@ -1169,7 +1169,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ReadBufferData: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1182,9 +1182,9 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
 
         try
         {
-            const byte CommandCode = 0x07;
+            const byte CommandCode = UhfReaderCommandCode.ReadBufferDataCount;
 
-            // Call command manager using EXACT delegation as generic pass-through
+            // Call command manager
             var response = _commandManager.ExecuteCommand(
                 CommandCode,
                 commandParams: null);
@@ -1204,7 +1204,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -1223,7 +1223,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "ReadBufferDataCount payload missing.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -1238,7 +1238,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         catch (Exception ex)
         {
             result.Success = false;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
             result.Message = "Exception during ReadBufferDataCount: " + ex.Message;
         }
 
@@ -1252,9 +1252,9 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
 
         try
         {
-            const byte CommandCode = 0x08;
+            const byte CommandCode = UhfReaderCommandCode.ResetBuffer;
 
-            // Call command manager using EXACT delegation (no additional params)
+            // Call command manager (no additional params)
             var response = _commandManager.ExecuteCommand(CommandCode);
 
             if (!response.Success)
@@ -1272,7 +1272,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202; // Invalid header
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat; // Invalid header
                 return result;
             }
 
@@ -1290,7 +1290,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ResetBuffer: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1302,7 +1302,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         byte[] password,
         byte[] newEpcValue)
     {
-        const byte CommandCode = 0x1E;
+        const byte CommandCode = UhfReaderCommandCode.ProgramTagEpc;
         var result = new ManagerResultBase();
 
         try
@@ -1313,7 +1313,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Invalid input parameters for ProgramTagEpc.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -1344,7 +1344,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202; 
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat; 
                 return result;
             }
 
@@ -1361,7 +1361,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ProgramTagEpc: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1376,7 +1376,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         uint startAddress,
         byte wordCount)
     {
-        const byte CommandCode = 0x19;
+        const byte CommandCode = UhfReaderCommandCode.ReadTagData;
         var result = new ManagerResult<TagData>();
 
         try
@@ -1387,7 +1387,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Invalid input parameters for ReadTagData.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -1424,7 +1424,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -1443,7 +1443,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Empty or invalid reflected power response.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -1455,7 +1455,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "ReadTagData command failed.";
-                result.MessageCode = -205;
+                result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse;
                 return result;
             }
 
@@ -1480,7 +1480,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during ReadTagData: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1494,7 +1494,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         uint startAddress,
         List<byte[]> listBlocksToWrite)
     {
-        const byte CommandCode = 0x1A;
+        const byte CommandCode = UhfReaderCommandCode.WriteTagData;
         var result = new ManagerResultBase();
 
         try
@@ -1506,7 +1506,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Invalid input parameters for WriteTagData.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -1560,7 +1560,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -1577,7 +1577,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during WriteTagData: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1586,7 +1586,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
     // 0x001C – Kill tag
     public ManagerResultBase KillTag(byte[] currentEpc, byte[] killPassword)
     {
-        const byte CommandCode = 0x1C;
+        const byte CommandCode = UhfReaderCommandCode.KillTag;
         var result = new ManagerResultBase();
 
         try
@@ -1596,7 +1596,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Invalid input parameters for KillTag.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -1626,7 +1626,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -1643,7 +1643,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during KillTag: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
@@ -1659,7 +1659,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         LockActions TIDBankPolicy,
         LockActions UserBankPolicy)
     {
-        const byte CommandCode = 0x1B;
+        const byte CommandCode = UhfReaderCommandCode.SetLocks;
         var result = new ManagerResultBase();
 
         try
@@ -1669,7 +1669,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = "Invalid input parameters for SetLocks.";
-                result.MessageCode = -203;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidInput;
                 return result;
             }
 
@@ -1706,7 +1706,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             {
                 result.Success = false;
                 result.Message = errorMessage;
-                result.MessageCode = -202;
+                result.MessageCode = UhfReaderManagerErrorCodes.InvalidResponseFormat;
                 return result;
             }
 
@@ -1723,7 +1723,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
         {
             result.Success = false;
             result.Message = "Exception during SetLocks: " + ex.Message;
-            result.MessageCode = -299;
+            result.MessageCode = UhfReaderManagerErrorCodes.GenericException;
         }
 
         return result;
