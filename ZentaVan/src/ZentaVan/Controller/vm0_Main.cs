@@ -75,11 +75,11 @@ namespace ZentaVan
                 new LockActionInfo { Id = LockActions.PermanentlyLock, Name = "Permanently Lock" },
                 new LockActionInfo { Id = LockActions.PermanentlyUnlock, Name = "Permanently Unlock" }
             };
-            Lock_SelectedActionOnKillPassword = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == 0);
-            Lock_SelectedActionOnAccessPassword = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == 0);
-            Lock_SelectedActionOnEPCBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == 0);
-            Lock_SelectedActionOnTIDBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == 0);
-            Lock_SelectedActionOnUserBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == 0);
+            Lock_SelectedActionOnKillPassword = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == LockActions.DontChange);
+            Lock_SelectedActionOnAccessPassword = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == LockActions.DontChange);
+            Lock_SelectedActionOnEPCBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == LockActions.DontChange);
+            Lock_SelectedActionOnTIDBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == LockActions.DontChange);
+            Lock_SelectedActionOnUserBank = AvailableLockActionsBanks.FirstOrDefault(b => b.Id == LockActions.DontChange);
 
             // UHF
             SelectedQValue = AvailableQValues.FirstOrDefault(x => x.Value == 15); // Dynamic Q
@@ -536,11 +536,10 @@ namespace ZentaVan
             {
                 var ret = await RunBusyAsync(() =>
                 {
-                    var task = Task.Factory.StartNew(() =>
+                    return Task.Factory.StartNew(() =>
                     {
                         return ((IDefaultUhfReaderManager)App.AppData.DeviceManager).SetDeviceActivationState(activate);
                     }, TaskCreationOptions.LongRunning);
-                    return task;
                 });
 
                 if (!ret.Success)
@@ -901,8 +900,8 @@ namespace ZentaVan
                     .ToDictionary(x => x.Key, y => y.FirstOrDefault());
             }
 
-            int cc = 0;
-            int dd = 0;
+            int seenCount = 0;
+            int missingCount = 0;
 
             foreach (var tag in InventoryTags)
             {
@@ -922,12 +921,12 @@ namespace ZentaVan
                     tag.Rssi = newlyReadDetails[current].Rssi;
                     if (UseAntennaPortAsIdentifierEffettivo)
                         tag.AntennaNumber = newlyReadDetails[current].AntennaNumber;
-                    cc++;
+                    seenCount++;
                     newlyReadDetails.Remove(current);
                 }
                 else
                 {
-                    dd++;
+                    missingCount++;
                 }
             }
 
@@ -935,7 +934,7 @@ namespace ZentaVan
             {
                 newTag.EpcTimestamp = DateTime.Now;
                 InventoryTags.Insert(0, newTag);
-                cc++;
+                seenCount++;
             }
         }
 
@@ -994,10 +993,10 @@ namespace ZentaVan
             int active = 0;
             int obsolete = 0;
             var now = DateTime.Now;
-            var _DetachedTime = Math.Max(1000, 1.5 * InventoryDuration * 100);    // se il tag non viene letto da almeno 1.5x il tempo di inventariazione, si considera scomparso
+            var detachedTime = Math.Max(1000, 1.5 * InventoryDuration * 100);    // se il tag non viene letto da almeno 1.5x il tempo di inventariazione, si considera scomparso
             foreach (var tag in InventoryTags)
             {
-                if ((now - tag.EpcTimestamp).TotalMilliseconds > _DetachedTime)
+                if ((now - tag.EpcTimestamp).TotalMilliseconds > detachedTime)
                 {
                     tag.IsObsolete = true;
                     obsolete++;

@@ -207,7 +207,7 @@ namespace ZentaVan
                     // (2) Build Sender configuration.
                     LoadingOverlay.Visibility = Visibility.Visible;
                     await Task.Delay(200);
-                    var senderConfig = new SenderConfigCanJ1939(masterAddress: masterId, deviceAddress: deviceId, channel: (SenderCanJ1939Channel)(int)vm.CAN_SelectedChannel.Value, baudRate: (SenderCanJ1939Baudrate)(int)vm.CAN_SelectedBaudRate.Value);
+                    var senderConfig = new SenderConfigCanJ1939(masterAddress: masterId, deviceAddress: deviceId, channel: (SenderCanJ1939Channel)vm.CAN_SelectedChannel.Value, baudRate: (SenderCanJ1939Baudrate)vm.CAN_SelectedBaudRate.Value);
 
                     App.AppData.SharedViewModel.CurrentDeviceId = deviceId; // Overwrite the current value!
                     App.AppData.SharedViewModel.CurrentMasterId = masterId; // Overwrite the current value!

@@ -145,14 +145,14 @@ namespace ZentaVan
         {
             var settings = new ROMParameters_Antennas();
 
-            settings.Antennas = vm.Antennas.Select(delegate (AntennaViewModel vm, int i)
+            settings.Antennas = vm.Antennas.Select(delegate (AntennaViewModel antenna, int i)
             {
                 return new AntennaParameters()
                 {
-                    Number = vm.Number,
-                    TxPower = (ushort)(vm.TxPower * 100),
-                    RxPower = (ushort)(vm.RxPower * 100),
-                    IsActive = vm.IsActive
+                    Number = antenna.Number,
+                    TxPower = (ushort)(antenna.TxPower * 100),
+                    RxPower = (ushort)(antenna.RxPower * 100),
+                    IsActive = antenna.IsActive
                 };
 
             }).ToList();

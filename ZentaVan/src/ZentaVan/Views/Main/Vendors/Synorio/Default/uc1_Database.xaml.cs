@@ -34,7 +34,7 @@ namespace ZentaVan
             var ret = await vm.RunBusyAsync(
                 () => Task.Factory.StartNew(() =>
                 {
-                    var manager = (App.AppData.DeviceManager as ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader.IDefaultUhfReaderManager);
+                    var manager = (App.AppData.DeviceManager as IDefaultUhfReaderManager);
                     return manager.ReadBufferDataCount();
                 },
                 TaskCreationOptions.LongRunning)
@@ -61,9 +61,8 @@ namespace ZentaVan
             var ret = await vm.RunBusyAsync(
                 () => Task.Factory.StartNew(() =>
                 {
-                    var manager = (App.AppData.DeviceManager as ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader.IDefaultUhfReaderManager);
-                    var ret = manager.ResetBuffer();
-                    return ret;
+                    var manager = (App.AppData.DeviceManager as IDefaultUhfReaderManager);
+                    return manager.ResetBuffer();
                 },
                 TaskCreationOptions.LongRunning)
             );
@@ -93,9 +92,8 @@ namespace ZentaVan
             var ret = await vm.RunBusyAsync(
                 () => Task.Factory.StartNew(() =>
                 {
-                    var manager = (App.AppData.DeviceManager as ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader.IDefaultUhfReaderManager);
-                    var ret = manager.ReadBufferData(vm.MaxRecords, vm.DeleteAfterReading);
-                    return ret;
+                    var manager = (App.AppData.DeviceManager as IDefaultUhfReaderManager);
+                    return manager.ReadBufferData(vm.MaxRecords, vm.DeleteAfterReading);
                     },
                 TaskCreationOptions.LongRunning)
             );
@@ -129,7 +127,7 @@ namespace ZentaVan
             var ret = await vm.RunBusyAsync(
                 () => Task.Factory.StartNew(() =>
                 {
-                    var manager = (App.AppData.DeviceManager as ZentaVan.Library.DeviceProtocols.Vendors.MelreTix.MelreTixUhfReader.IDefaultUhfReaderManager);
+                    var manager = (App.AppData.DeviceManager as IDefaultUhfReaderManager);
                     return manager.ReadBufferDataCount();
                 },
                 TaskCreationOptions.LongRunning)

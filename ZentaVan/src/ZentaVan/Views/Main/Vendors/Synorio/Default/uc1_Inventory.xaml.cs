@@ -84,13 +84,9 @@ namespace ZentaVan
 
         async private void btnRead_Click(object sender, RoutedEventArgs e)
         {
-            DateTime tStart = DateTime.Now;
-
             //inventory
             vm.IsInventoryReading = false;
             await vm.RunBusyAsync(Inventory_Read);
-
-            TimeSpan tSpan = DateTime.Now - tStart;
         }
 
         private async void btnStartReading_Click(object sender, RoutedEventArgs e)
@@ -121,8 +117,7 @@ namespace ZentaVan
             int inventoryDurationMs = (vm.InventoryDuration * 100) + 5000;
             var ret = await Task.Factory.StartNew(() => {
                 var manager = (App.AppData.DeviceManager as MelreTixUhfReader.IDefaultUhfReaderManager);
-                var ret = manager.GetInventory(vm.GetAntennaInfo, vm.GetRssiInfo, inventoryDurationMs);
-                return ret;
+                return manager.GetInventory(vm.GetAntennaInfo, vm.GetRssiInfo, inventoryDurationMs);
             },
                 TaskCreationOptions.LongRunning
             );
@@ -249,10 +244,10 @@ namespace ZentaVan
                 var row = obj as vm0_Main.InventoryTagInfo;
                 if (row == null) continue;
 
-                ws.Cell(r, 1).Value = dv(row.EpcPCDisplay ?? string.Empty);
-                ws.Cell(r, 2).Value = dv(row.EpcValueDisplay ?? string.Empty);
-                ws.Cell(r, 3).Value = dv(row.EpcCRCDisplay ?? string.Empty);
-                ws.Cell(r, 4).Value = dv(row.TidDisplay ?? string.Empty);
+                ws.Cell(r, 1).Value = PlainText(row.EpcPCDisplay ?? string.Empty);
+                ws.Cell(r, 2).Value = PlainText(row.EpcValueDisplay ?? string.Empty);
+                ws.Cell(r, 3).Value = PlainText(row.EpcCRCDisplay ?? string.Empty);
+                ws.Cell(r, 4).Value = PlainText(row.TidDisplay ?? string.Empty);
                 ws.Cell(r, 5).Value = row.AntennaDisplay ?? string.Empty;
                 ws.Cell(r, 6).Value = row.RssiDisplay ?? string.Empty;
                 ws.Cell(r, 7).Value = row.CountDisplay ?? string.Empty;
@@ -310,7 +305,7 @@ namespace ZentaVan
             }
         }
 
-        internal static string dv(string s) => (s ?? string.Empty).Replace(" ", "");
+        internal static string PlainText(string s) => (s ?? string.Empty).Replace(" ", "");
 
     }
 

@@ -45,9 +45,9 @@ namespace ZentaVan
         {
             try
             {
-                ManagerResult<string> resultValue = await vm.RunBusyAsync((Func<Task<ManagerResult<string>>>)(() => Task.Factory.StartNew(
-                    (Func<ManagerResult<string>>)(() => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).GetProductCode()),
-                    TaskCreationOptions.LongRunning)));
+                ManagerResult<string> resultValue = await vm.RunBusyAsync(() => Task.Factory.StartNew(
+                    () => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).GetProductCode(),
+                    TaskCreationOptions.LongRunning));
 
                 if (resultValue.Success)
                 {
@@ -74,9 +74,9 @@ namespace ZentaVan
                     return;
                 }
 
-                ManagerResult<ReflectedPowerData> resultValue = await vm.RunBusyAsync((Func<Task<ManagerResult<ReflectedPowerData>>>)(() => Task.Factory.StartNew(
-                    (Func<ManagerResult<ReflectedPowerData>>)(() => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadReflectedPower(vm.SelectedAntenna.Number)),
-                    TaskCreationOptions.LongRunning)));
+                ManagerResult<ReflectedPowerData> resultValue = await vm.RunBusyAsync(() => Task.Factory.StartNew(
+                    () => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).ReadReflectedPower(vm.SelectedAntenna.Number),
+                    TaskCreationOptions.LongRunning));
 
                 if (resultValue.Success)
                 {
@@ -97,9 +97,9 @@ namespace ZentaVan
         {
             try
             {
-                ManagerResult<FirmwareVersionData> resultValue = await vm.RunBusyAsync((Func<Task<ManagerResult<FirmwareVersionData>>>)(() => Task.Factory.StartNew(
-                    (Func<ManagerResult<FirmwareVersionData>>)(() => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).GetFirmwareVersion()),
-                    TaskCreationOptions.LongRunning)));
+                ManagerResult<FirmwareVersionData> resultValue = await vm.RunBusyAsync(() => Task.Factory.StartNew(
+                    () => ((IDefaultUhfReaderManager)App.AppData.DeviceManager).GetFirmwareVersion(),
+                    TaskCreationOptions.LongRunning));
 
                 if (resultValue.Success)
                 {
@@ -212,14 +212,14 @@ namespace ZentaVan
 
         private void btnOpenFileSelector_Click(object sender, RoutedEventArgs e)
         {
-            OpenFileDialog file = new OpenFileDialog();
-            file.Title = "Select a file";
-            file.Filter = "All files (*.*)|*.*";
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Title = "Select a file";
+            dialog.Filter = "All files (*.*)|*.*";
 
-            bool? result = file.ShowDialog();
+            bool? result = dialog.ShowDialog();
             if (result == true)
             {
-                FirmwareFilePath = file.FileName;
+                FirmwareFilePath = dialog.FileName;
                 vm.FirmwareFileName = Path.GetFileName(FirmwareFilePath);
             }
         }

@@ -210,7 +210,6 @@ namespace ZentaVan
                 byte[] accessPassword = Utils.HexToBytes(vm.AccessPassword);
                 int startAddress = vm.Write_StartAddress;
                 MemoryBankInfo memoryBank = vm.Write_SelectedMemoryBank;
-                int blockCount = vm.Write_BlockCount;
 
                 if ((tagId.Length < 6) || (accessPassword.Length != 4) || (memoryBank == null))                         // Validazioni
                 {

@@ -72,7 +72,7 @@ namespace ZentaVan.SimpleInventory
                 args.Serial_BaudRate = 0;
                 args.Serial_DataBits = 0;
                 args.Serial_StopBits = 0;
-                args.Serial_Parity = 0;
+                args.Serial_Parity = ParityType.None;
                 args.InventoryDuration = vm.InventoryDuration;
                 args.OperationalMode = vm.OperationalMode.Key;
 

@@ -60,7 +60,7 @@ namespace ZentaVan.SimpleInventory
                     {
                         this.LoadingOverlay.Visibility = Visibility.Visible;
 
-                        var config = new SenderConfigTcp((int)_id, _ipAddress.ToString(), _port_num);
+                        var config = new SenderConfigTcp(_id, _ipAddress.ToString(), _port_num);
 
                         var vendorReaderLogger = App.LoggerFactory.CreateLogger<DefaultUhfReaderManager>();
                         App.AppData.DeviceManager = new DefaultUhfReaderManager(config, vendorReaderLogger);

@@ -125,9 +125,9 @@ namespace ZentaVan.SimpleInventory
         public DataTemplate InventoryDetailsTemplate { get; set; }
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            if (item is ViewsMain vm)
+            if (item is ViewsMain view)
             {
-                switch (vm)
+                switch (view)
                 {
                     case ViewsMain.Connection:
                         return ConnectionTemplate;
