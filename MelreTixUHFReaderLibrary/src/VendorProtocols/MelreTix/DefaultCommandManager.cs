@@ -249,7 +249,7 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
                             // rimuovo e continuo
                             _buffer.RemoveRange(0, (etxPos + 1));
 
-                            break;
+                            continue;
                         }
 
                         // Estrai il payload dal pacchetto

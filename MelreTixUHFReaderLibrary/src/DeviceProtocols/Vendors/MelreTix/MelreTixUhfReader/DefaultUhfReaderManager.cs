@@ -90,8 +90,9 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
             SpontaneousMessage?.Invoke(this, e);
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _logger.LogError(ex, "[ReaderMng] Spontaneous message lost");
         }
 
     }
@@ -987,7 +988,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 if (pos + epcByteCount + tidByteCount > response.RawData!.Length)
                 {
                     result.Success = false;
-                    result.Message = errorMessage;
+                    result.Message = "Inventory payload incomplete.";
                     result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse; // Payload incomplete
                     result.Data = inventoryData;
                     return result;
@@ -1134,7 +1135,7 @@ public class DefaultUhfReaderManager : IDefaultUhfReaderManager
                 if (pos + epcByteCount > response.RawData!.Length)
                 {
                     result.Success = false;
-                    result.Message = errorMessage;
+                    result.Message = "ReadBufferData payload incomplete.";
                     result.MessageCode = UhfReaderManagerErrorCodes.CorruptedResponse; // Payload incomplete
                     result.Data = inventoryData;
                     return result;
