@@ -95,7 +95,6 @@ public partial class MainWindow : Window
 
     private async void App_NotifyMessage( object sender, NotifyMessageEventArgs e )
     {
-        isPopupClosing = false;
         popupCts?.Cancel(); // Cancella eventuale task precedente
         popupCts = new CancellationTokenSource();
         var token = popupCts.Token;
@@ -105,7 +104,7 @@ public partial class MainWindow : Window
         MessageHeader.Text = e.Type == MessageType.Info ? "Info" : "Error!";
         MessageBody.Text = e.Message;
 
-        if( MessagePopup.Visibility != Visibility.Visible )
+        if( MessagePopup.Visibility != Visibility.Visible || isPopupClosing ) // anche se sta scorrendo via
         {
             MessagePopup.Visibility = Visibility.Visible;
 
@@ -117,6 +116,7 @@ public partial class MainWindow : Window
             };
             ( (System.Windows.Media.TranslateTransform)MessagePopup.RenderTransform ).BeginAnimation( System.Windows.Media.TranslateTransform.YProperty, slideAnimation );
         }
+        isPopupClosing = false;
 
         try
         {
@@ -136,6 +136,7 @@ public partial class MainWindow : Window
 
     private async Task CloseMessagePopupAsync()
     {
+        isPopupClosing = true;
         var tcs = new TaskCompletionSource<bool>();
 
         var slideOut = new System.Windows.Media.Animation.DoubleAnimation
@@ -147,7 +148,8 @@ public partial class MainWindow : Window
 
         slideOut.Completed += ( s, _ ) =>
         {
-            MessagePopup.Visibility = Visibility.Collapsed;
+            if( isPopupClosing ) // un nuovo messaggio nel frattempo resta visibile
+                MessagePopup.Visibility = Visibility.Collapsed;
             tcs.SetResult( true );
         };
 

@@ -18,7 +18,7 @@ namespace ZentaVan
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                     OnTextChanged));
 
-        private static bool _suppressExternalUpdate = false;
+        private bool _suppressExternalUpdate = false;
 
         public string Text
         {
@@ -30,7 +30,7 @@ namespace ZentaVan
         {
             if (d is ucTextboxBytes ctrl)
             {
-                if (!_suppressExternalUpdate)
+                if (!ctrl._suppressExternalUpdate)
                     ctrl.UpdateTextBoxFromProperty();
             }
         }

@@ -126,7 +126,7 @@ namespace ZentaVan
             // Inserisci il testo nella posizione del cursore
             testText = testText.Insert(txtValue.SelectionStart, newText);
 
-            if (decimal.TryParse(testText, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal result))
+            if (decimal.TryParse(testText.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal result))
                 return result >= MinValue && result <= MaxValue;
 
             return false;
@@ -134,7 +134,7 @@ namespace ZentaVan
 
         private void TxtValue_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (decimal.TryParse(txtValue.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal result))
+            if (decimal.TryParse(txtValue.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal result))
                 Value = Math.Max(MinValue, Math.Min(result, MaxValue));
 
             UpdateFormattedValue();

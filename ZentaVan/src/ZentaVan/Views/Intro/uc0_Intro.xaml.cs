@@ -51,7 +51,7 @@ namespace ZentaVan
                 LogoScale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleDown);
 
                 // Fade In of Content Panel.
-                var contentFadeIn = new DoubleAnimation { BeginTime = TimeSpan.FromMilliseconds(timeSpan_FadeIn_Slide_Scale.Microseconds + slideToCenter.Duration.TimeSpan.Milliseconds + 1200), From = 0, To = 1, Duration = TimeSpan.FromMilliseconds(300), EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn } };
+                var contentFadeIn = new DoubleAnimation { BeginTime = TimeSpan.FromMilliseconds(timeSpan_FadeIn_Slide_Scale.TotalMilliseconds + slideToCenter.Duration.TimeSpan.Milliseconds + 1200), From = 0, To = 1, Duration = TimeSpan.FromMilliseconds(300), EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn } };
                 ContentPanel.BeginAnimation(OpacityProperty, contentFadeIn);
 
                 App.AppData.PerformAnimation = false;
@@ -146,7 +146,11 @@ namespace ZentaVan
 
                     await Task.WhenAny(connectTask, Task.Delay(Timeout.Infinite, _ctsConnect.Token));
                     if (_ctsConnect.IsCancellationRequested)
+                    {
+                        var deviceManager = App.AppData.DeviceManager;
+                        _ = connectTask.ContinueWith(_ => deviceManager.Disconnect()); // il connect annullato non lascia aperta la connessione
                         throw new OperationCanceledException(_ctsConnect.Token);
+                    }
                     await connectTask; // rilancerà qualunque eccezione sollevata dal connect
 
                     if (App.AppData.DeviceManager.IsConnected == true)
@@ -172,9 +176,11 @@ namespace ZentaVan
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 LoadingOverlay.Visibility = Visibility.Hidden;
+                if (ex is not OperationCanceledException)
+                    App.ShowMessage("An error has occurred...", MessageType.Error);
             }
         }
         private async void btnConnectRS232_Click(object sender, RoutedEventArgs e)
@@ -246,6 +252,7 @@ namespace ZentaVan
             catch (Exception)
             {
                 LoadingOverlay.Visibility = Visibility.Hidden;
+                App.ShowMessage("An error has occurred...", MessageType.Error);
             }
         }
 

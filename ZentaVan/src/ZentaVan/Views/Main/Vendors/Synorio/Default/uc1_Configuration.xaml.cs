@@ -133,7 +133,9 @@ namespace ZentaVan
             });
             if(resp.Success)
             {
-                await vm.RunBusyAsync(vm.GeneralSection_Read);
+                var tmp = await vm.RunBusyAsync(vm.GeneralSection_Read);
+                if(tmp != null)
+                    App.ShowMessage(tmp, MessageType.Error);
             }
             else
             {

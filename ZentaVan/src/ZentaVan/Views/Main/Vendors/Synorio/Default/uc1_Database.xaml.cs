@@ -69,7 +69,7 @@ namespace ZentaVan
 
             if (ret.Success)
             {
-                Buffer_Read();
+                await Buffer_Read();
             }
             else
             {

@@ -196,6 +196,7 @@ namespace ZentaVan
             }
             catch (Exception)
             {
+                App.ShowMessage("An error has occurred...", MessageType.Error);
             }
         }
 

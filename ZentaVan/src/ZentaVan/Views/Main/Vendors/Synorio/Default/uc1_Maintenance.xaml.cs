@@ -267,6 +267,7 @@ namespace ZentaVan
             }
             catch (Exception exception)
             {
+                pnlFirmwareUpdateprogress.Visibility = Visibility.Hidden;
                 App.ShowMessage("An error has occurred...", MessageType.Error);
                 return;
             }
@@ -310,6 +311,7 @@ namespace ZentaVan
             }
             catch (Exception exception)
             {
+                pnlFirmwareUpdateprogress.Visibility = Visibility.Hidden;
                 App.ShowMessage("An error has occurred...", MessageType.Error);
             }
         }

@@ -85,7 +85,9 @@ namespace ZentaVan.SimpleInventory
 
                         if (_ctsConnect.IsCancellationRequested)
                         {
-                            // Usuario pidió cancelar
+                            // Usuario pidió cancelar: la conexión, si llega, se cierra
+                            var deviceManager = App.AppData.DeviceManager;
+                            _ = connectTask.ContinueWith(_ => deviceManager.Disconnect());
                             throw new OperationCanceledException(_ctsConnect.Token);
                         }
 
@@ -123,6 +125,8 @@ namespace ZentaVan.SimpleInventory
             catch (Exception ex)
             {
                 this.LoadingOverlay.Visibility = Visibility.Collapsed;
+                if (ex is not OperationCanceledException)
+                    App.ShowMessage("An error has occurred...", MessageType.Error);
             }
 
         }
